@@ -1,0 +1,21 @@
+/*
+ * Collects messages for an operation. Success starts true and is left to callers, and AddMessage
+ * only appends text without changing Success.
+ */
+namespace Shared.Helper
+{
+    public class OperationResult
+    {
+        public bool Success { get; set; }
+        public List<String> MessageList { get; set; }
+        public OperationResult()
+        {
+            this.MessageList = new List<String>();
+            this.Success = true;
+        }
+        public void AddMessage(string message)
+        {
+            this.MessageList.Add(message);
+        }
+    }
+}
