@@ -18,6 +18,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
+using Companies = Shared.Model.Companies;
 
 namespace BC
 {

@@ -1,6 +1,5 @@
 using WorkerService.Interface;
 using Shared.SQL.Interface;
-using WorkerService.Model;
 using BC.Interface;
 using System;
 using System.Collections.Generic;

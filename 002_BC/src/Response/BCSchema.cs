@@ -36,6 +36,10 @@ namespace BC.Response
         /// FullRead marks a table read as a whole.
         /// </summary>
         public bool FullRead { get; set; }
+        /// <summary>
+        /// VerificationSchedule ordinal; null when BC sends none, so the repository picks one.
+        /// </summary>
+        public int? VerificationSchedule { get; set; }
         public SchemaResponseField[] Fields { get; set; } = [];
     }
 

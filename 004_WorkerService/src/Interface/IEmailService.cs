@@ -1,0 +1,9 @@
+using Shared.Model;
+
+namespace WorkerService.Interface
+{
+    public interface IEmailService
+    {
+        Task CheckLogAndSendEmail(List<LogEmail> logEmails, string companyName);
+    }
+}
