@@ -8,6 +8,7 @@
  */
 using BC.Interface;
 using BC.Response;
+using Microsoft.Extensions.Configuration;
 using Shared.Model;
 using System;
 using System.Collections.Concurrent;
@@ -30,7 +31,8 @@ namespace BC
         /// Token endpoint template; the placeholder is replaced with the tenant's AAD tenant id
         /// before each request.
         /// </summary>
-        private const string Authority = "https://login.microsoftonline.com/{AadTenantId}/oauth2/v2.0/token";
+        private const string DefaultLoginUrl = "https://login.microsoftonline.com/";
+        private const string Authority = "{AadTenantId}/oauth2/v2.0/token";
         private const string SaaSScope = "https://api.businesscentral.dynamics.com/.default";
 
         // No refresh-token logic is required because a new token is requested
@@ -41,9 +43,15 @@ namespace BC
         /// </summary>
         private static readonly TimeSpan _expiryBuffer = TimeSpan.FromSeconds(60);
 
-        public BCAuthService(HttpClient httpClient)
+        /// <summary>
+        /// The sign-in host from the setting "BusinessCentral:LoginUrl", the real one when unset.
+        /// </summary>
+        private readonly string _loginUrl;
+
+        public BCAuthService(HttpClient httpClient, IConfiguration configuration)
         {
             _httpClient = httpClient;
+            _loginUrl = configuration["BusinessCentral:LoginUrl"] ?? DefaultLoginUrl;
         }
 
         public async Task<LoginResult> GetAccessTokenAsync(TenantSetup tenantSetup)
@@ -64,7 +72,7 @@ namespace BC
             var loginResult = new LoginResult();
             try
             {
-                Uri requestUri = new(Authority.Replace("{AadTenantId}", tenantSetup.AADTenantId));
+                Uri requestUri = new(_loginUrl + Authority.Replace("{AadTenantId}", tenantSetup.AADTenantId));
                 FormUrlEncodedContent content = new(new Dictionary<string, string>
                 {
                     { "grant_type", "client_credentials" },

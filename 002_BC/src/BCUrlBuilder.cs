@@ -1,4 +1,5 @@
 using BC.Interface;
+using Microsoft.Extensions.Configuration;
 using System;
 using System.Net.Http;
 
@@ -9,13 +10,31 @@ namespace BC
     /// </summary>
     public class BCUrlBuilder : IBCUrlBuilder
     {
-        private const string BCBaseUrl = "https://api.businesscentral.dynamics.com/v2.0/" +
-                        "{AadTenantId}/{EnvironmentName}/api/bc2sql/bc2sql/{ApiVersion}/{EndpointName}";
+        private const string DefaultApiUrl = "https://api.businesscentral.dynamics.com/v2.0/";
+        private const string EnvironmentPath = "{AadTenantId}/{EnvironmentName}";
+
+        private const string BCBaseUrl = "/api/bc2sql/bc2sql/{ApiVersion}/{EndpointName}";
 
         private const string DefaultApiVersion = "v1.0";
 
-        private const string StandardCompaniesUrl = "https://api.businesscentral.dynamics.com/v2.0/" +
-                        "{AadTenantId}/{EnvironmentName}/api/v2.0/companies";
+        private const string StandardCompaniesUrl = "/api/v2.0/companies";
+
+        /// <summary>
+        /// The API host from the setting "BusinessCentral:ApiUrl", the real one when unset.
+        /// </summary>
+        private readonly string _apiUrl;
+
+        public BCUrlBuilder(IConfiguration configuration)
+        {
+            _apiUrl = configuration["BusinessCentral:ApiUrl"] ?? DefaultApiUrl;
+        }
+
+        /// <summary>
+        /// An on-prem setup's BCBaseUrl stands where the SaaS URLs have
+        /// ".../v2.0/{AadTenantId}/{EnvironmentName}".
+        /// </summary>
+        private string EnvironmentUrl(Shared.Model.TenantSetup tenantSetup)
+            => tenantSetup.IsOnPrem ? (tenantSetup.BCBaseUrl ?? "").TrimEnd('/') : _apiUrl + EnvironmentPath;
 
         /// <summary>
         /// Expects dataEndpointUri to already carry a query string, since the filter is appended
@@ -94,7 +113,7 @@ namespace BC
         }
 
         public Uri GetStandardCompaniesUrl(Shared.Model.TenantSetup tenantSetup)
-        => new Uri(StandardCompaniesUrl
+        => new Uri((EnvironmentUrl(tenantSetup) + StandardCompaniesUrl)
                 .Replace("{AadTenantId}", tenantSetup.AADTenantId)
                 .Replace("{EnvironmentName}", tenantSetup.EnvironmentName)
                 );
@@ -103,7 +122,7 @@ namespace BC
         /// Adds the company query parameter, which every later "&amp;$filter" append relies on.
         /// </summary>
         public Uri GetBCAPIGetUrl(Shared.Model.TenantSetup tenantSetup, string endpointName, string apiVersion = DefaultApiVersion)
-        => new Uri((BCBaseUrl + "?company={DefaultCompanyId}")
+        => new Uri((EnvironmentUrl(tenantSetup) + BCBaseUrl + "?company={DefaultCompanyId}")
                 .Replace("{AadTenantId}", tenantSetup.AADTenantId)
                 .Replace("{EnvironmentName}", tenantSetup.EnvironmentName)
                 .Replace("{ApiVersion}", apiVersion)
@@ -116,7 +135,7 @@ namespace BC
             // An empty key still produces "('')", so the URL always addresses a single entity.
             var bcSingleKeyURL = string.IsNullOrEmpty(keyValue) ? "('')" : "('" + keyValue + "')";
 
-            return new Uri((BCBaseUrl + bcSingleKeyURL + "?company={DefaultCompanyId}")
+            return new Uri((EnvironmentUrl(tenantSetup) + BCBaseUrl + bcSingleKeyURL + "?company={DefaultCompanyId}")
                 .Replace("{AadTenantId}", tenantSetup.AADTenantId)
                 .Replace("{EnvironmentName}", tenantSetup.EnvironmentName)
                 .Replace("{ApiVersion}", DefaultApiVersion)

@@ -65,7 +65,7 @@ namespace PostgreSQL
             cmd.Parameters.Add("@Message", NpgsqlDbType.Varchar).Value = (object)message ?? DBNull.Value;
             cmd.Parameters.Add("@InnerMessage", NpgsqlDbType.Varchar).Value = (object)innerMessage ?? DBNull.Value;
             cmd.Parameters.Add("@StackTrace", NpgsqlDbType.Text).Value = (object)stackTrace ?? DBNull.Value;
-            cmd.Parameters.Add("@CreatedDateTime", NpgsqlDbType.Timestamp).Value = DateTime.UtcNow;
+            cmd.Parameters.Add("@CreatedDateTime", NpgsqlDbType.Timestamp).Value = DateTime.Now;
 
             await cmd.ExecuteNonQueryAsync();
         }

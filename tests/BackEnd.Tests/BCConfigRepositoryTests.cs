@@ -1,5 +1,6 @@
 using System.Net;
 using BC;
+using Microsoft.Extensions.Configuration;
 using Shared.Enum;
 using Shared.Model;
 using Xunit;
@@ -23,7 +24,8 @@ public class BCConfigRepositoryTests
     private static BCConfigRepository Repository(Func<HttpRequestMessage, HttpResponseMessage> answer)
     {
         HttpClient httpClient = new(new AnsweringHandler(answer));
-        return new BCConfigRepository(new BCAuthService(httpClient), new BCUrlBuilder(), httpClient);
+        IConfiguration configuration = new ConfigurationBuilder().Build();
+        return new BCConfigRepository(new BCAuthService(httpClient, configuration), new BCUrlBuilder(configuration), httpClient);
     }
 
     private static TenantSetup Tenant() => new() { AADTenantId = "tenant-" + Guid.NewGuid(), ClientId = "c", ClientSecret = "s", EnvironmentName = "env", DefaultCompanyId = Guid.NewGuid().ToString() };
