@@ -213,7 +213,8 @@ namespace BusinessCentral
         private static object DataStatus(BcData data) => new
         {
             SafeRowVersion = SafeRowVersion(data),
-            Companies = data.Companies.Select(c => new
+            // Only the companies BC replicates: an excluded company has no data status.
+            Companies = data.Companies.Where(c => c.Include).Select(c => new
             {
                 CompanyId = c.Id,
                 Tables = data.Tables.Select(t => new
