@@ -231,8 +231,9 @@ namespace WorkerService
                             var sqlTable = tables.Where(x => x.TableId == sqlField.TableID).Select(x => x.TableName).First();
                             await _sqlConfigRepository.InsertTableToReCreate(sqlField.TableID, "Field has changed", sqlTable);
 
-                            // Remove the changed field from Field-config
+                            // Replace the changed field in Field-config, so the recreate builds the new definition
                             await _sqlConfigRepository.DeleteBC2SQLField(sqlField);
+                            await _sqlConfigRepository.InsertBC2SQLField(bcField);
                         }
                     }
                 }
@@ -343,7 +344,9 @@ namespace WorkerService
                     return syncResult;
                 }
 
-                // Name and fields are taken from the Table- and Field-config
+                // Name and fields are taken from the Table- and Field-config; the queued name is the
+                // one to drop, which differs after a rename.
+                string tableNameToDrop = tableToReCreate.TableName;
                 string tableToCreateName = bc2sqlTables.Where(x => x.TableId == tableToReCreate.TableId).Select(x => x.TableName).First();
                 tableToReCreate.TableName = tableToCreateName;
                 tableToReCreate.Fields = bc2sqlFields.Where(x => x.TableID == tableToReCreate.TableId).ToList();
@@ -362,6 +365,11 @@ namespace WorkerService
                     // The first failing table stops the run. The tables after it stay queued for
                     // the next run.
                     return syncResult;
+                }
+                // A renamed table now stands under its new name, so the one under the old name goes.
+                if (tableNameToDrop != tableToCreateName)
+                {
+                    await _sqlDataRepository.DropTable(new TableSchema { TableId = tableToReCreate.TableId, TableName = tableNameToDrop }, "");
                 }
             }
             return syncResult;

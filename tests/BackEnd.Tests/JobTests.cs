@@ -197,4 +197,218 @@ public class JobTests
         Assert.Equal(0, await CountAsync(h, "customer", "CRONUS"));
         Assert.Empty(await h.ErrorsAsync());
     }
+
+    private static BcRecord NewRecord(int tableId, Guid companyId, long rowVersion, Dictionary<string, object> values) => new()
+    {
+        TableId = tableId,
+        CompanyId = companyId,
+        SystemId = Guid.NewGuid(),
+        RowVersion = rowVersion,
+        ModifiedAt = DateTime.UtcNow,
+        Values = values.ToDictionary(v => v.Key, v => JsonSerializer.SerializeToElement(v.Value))
+    };
+
+    private static Task<List<object?[]>> ColumnsAsync(Harness h, string table)
+        => h.RowsAsync("select column_name, data_type from information_schema.columns where table_schema = @env and table_name = @p0 order by column_name", table);
+
+    [Fact]
+    public async Task Job09_Tables_NewRenamedAndRemoved()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        await h.StartAndCycleAsync();
+        h.Edit(d =>
+        {
+            d.Tables.Single(t => t.TableId == 18).TableName = "Customer Card";
+            d.Tables.RemoveAll(t => t.TableId == 36);
+            d.Records.RemoveAll(r => r.TableId == 36);
+            d.Tables.Add(new BcTable
+            {
+                TableId = 27, TableName = "Item", PageSize = 10, Fields = new()
+                {
+                    new BcField { FieldNo = 1, FieldName = "No.", FieldType = "Code", PrimaryKey = true, FieldLength = 20 },
+                    new BcField { FieldNo = 2000000000, FieldName = "$systemId", FieldType = "Guid", SystemId = true },
+                    new BcField { FieldNo = 2000000003, FieldName = "SystemModifiedAt", FieldType = "DateTime" }
+                }
+            });
+            d.Records.Add(NewRecord(27, Cronus, 2001, new() { ["1"] = "1000" }));
+        });
+
+        await h.CycleAsync();
+
+        List<object?[]> tables = await h.RowsAsync("select table_id, table_name from bc2sql.table where environment_code = @env order by table_id");
+        Assert.Equal(new[] { "18:Customer Card", "27:Item" }, tables.Select(r => $"{r[0]}:{r[1]}"));
+        Assert.Equal(new[] { "customer_card", "item" }, (await h.RowsAsync("select table_name from information_schema.tables where table_schema = @env order by 1")).Select(r => (string)r[0]!));
+        Assert.Equal(3, await CountAsync(h, "customer_card", "CRONUS"));
+        Assert.Equal(1, await CountAsync(h, "item", "CRONUS"));
+        Assert.Empty(await h.RowsAsync("select 1 from bc2sql.field where environment_code = @env and table_id = 36"));
+        Assert.Empty(await h.ErrorsAsync());
+    }
+
+    [Fact]
+    public async Task Job10_Fields_AddedChangedAndRemoved()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        await h.StartAndCycleAsync();
+        h.Edit(d =>
+        {
+            BcTable customer = d.Tables.Single(t => t.TableId == 18);
+            customer.Fields.RemoveAll(f => f.FieldNo == 39);
+            customer.Fields.Single(f => f.FieldNo == 2).FieldLength = 150;
+            customer.Fields.Add(new BcField { FieldNo = 102, FieldName = "E-Mail", FieldType = "Text", FieldLength = 80 });
+            foreach (BcRecord r in d.Records.Where(r => r.TableId == 18))
+            {
+                r.Values["102"] = JsonSerializer.SerializeToElement("info@example.com");
+            }
+        });
+
+        await h.CycleAsync();
+
+        List<object?[]> columns = await ColumnsAsync(h, "customer");
+        Assert.DoesNotContain(columns, c => (string)c[0]! == "blocked");
+        Assert.Contains(columns, c => (string)c[0]! == "e_mail");
+        Assert.Equal(150, await h.ScalarAsync<int>("select character_maximum_length from information_schema.columns where table_schema = @env and table_name = 'customer' and column_name = 'name'"));
+        Assert.Equal(3, await h.ScalarAsync<int>($"select count(*) from \"{h.EnvironmentCode}\".customer where e_mail = 'info@example.com' and companycode = 'CRONUS'"));
+        Assert.Empty(await h.ErrorsAsync());
+    }
+
+    [Fact]
+    public async Task Job11_InterruptedRecreate_ResumesFromItsCheckpoint()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        BcData data = h.Data();
+        // Page size 2: the first CRONUS customer page ends at the second SystemId in order.
+        string firstPageEnd = data.Records.Where(r => r.TableId == 18 && r.CompanyId == Cronus).Select(r => r.SystemId.ToString()).Order(StringComparer.Ordinal).ElementAt(1);
+        h.Edit(d => d.FailDataPageAt = firstPageEnd);
+
+        await h.StartAndCycleAsync();
+        Assert.Contains(await h.ErrorsAsync(), e => e.Contains("Recreate Table failed: Customer"));
+        List<object?[]> progress = await h.RowsAsync("select last_position, records_fetched, company_completed from bc2sql.table_recreate_progress where environment_code = @env and table_id = 18");
+        Assert.Equal(new object?[] { firstPageEnd, 2, false }, Assert.Single(progress));
+        Assert.Equal(2, await h.ScalarAsync<int>($"select count(*) from \"{h.EnvironmentCode}__stg\".customer"));
+
+        h.Edit(d => d.FailDataPageAt = null);
+        await h.CycleAsync();
+
+        Assert.Equal(3, await CountAsync(h, "customer", "CRONUS"));
+        Assert.Equal(3, await CountAsync(h, "customer", "FABRIKAM"));
+        Assert.Equal(6, await h.ScalarAsync<int>($"select count(distinct \"_$systemid\") from \"{h.EnvironmentCode}\".customer"));
+        Assert.Empty(await h.RowsAsync("select 1 from bc2sql.table_recreate_progress where environment_code = @env"));
+        Assert.Empty(await h.RowsAsync("select 1 from information_schema.tables where table_schema = @env || '__stg'"));
+    }
+
+    [Fact]
+    public async Task Job12_DataDelta_UpsertsChangedAndNewRecords_AndQueuesAnEmptyTable()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        await h.StartAndCycleAsync();
+        BcRecord added = NewRecord(18, Cronus, 5001, new() { ["1"] = "C40000", ["2"] = "Added Customer", ["39"] = " " });
+        h.Edit(d =>
+        {
+            BcRecord changed = d.Records.First(r => r.TableId == 18 && r.CompanyId == Cronus);
+            changed.Values["2"] = JsonSerializer.SerializeToElement("Changed Name");
+            changed.RowVersion = 5000;
+            d.Records.Add(added);
+        });
+        await h.ExecuteAsync($"delete from \"{h.EnvironmentCode}\".sales_header where companycode = 'FABRIKAM'");
+
+        await h.CycleAsync();
+
+        Assert.Equal(4, await CountAsync(h, "customer", "CRONUS"));
+        Assert.Equal(5001L, await h.ScalarAsync<long>($"select max(syncrowversion) from \"{h.EnvironmentCode}\".customer where companycode = 'CRONUS'"));
+        Assert.Single(await h.RowsAsync($"select 1 from \"{h.EnvironmentCode}\".customer where name = 'Changed Name' and syncrowversion = 5000"));
+        Assert.Single(await h.RowsAsync("select 1 from bc2sql.table_recreate where environment_code = @env and reason = 'No data in SQL for company FABRIKAM' and recreated is null"));
+        await h.CycleAsync();
+        Assert.Equal(3, await CountAsync(h, "sales_header", "FABRIKAM"));
+    }
+
+    [Fact]
+    public async Task Job13_RecordsDeletedInBC_LeaveSQL()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        await h.StartAndCycleAsync();
+        BcRecord gone = h.Data().Records.First(r => r.TableId == 36 && r.CompanyId == Fabrikam);
+        h.Edit(d => d.Records.RemoveAll(r => r.SystemId == gone.SystemId));
+
+        await h.CycleAsync();
+
+        Assert.Equal(2, await CountAsync(h, "sales_header", "FABRIKAM"));
+        Assert.Empty(await h.RowsAsync($"select 1 from \"{h.EnvironmentCode}\".sales_header where \"_$systemid\" = @p0", gone.SystemId));
+        Assert.Equal(3, await CountAsync(h, "sales_header", "CRONUS"));
+        // UpdateStatusInBC sends the count after the delete.
+        Assert.Equal(2, h.Data().StatusInputs.Single(s => s.TableID == 36 && s.CompanyID == Fabrikam).NoOfRecords);
+    }
+
+    [Fact]
+    public async Task Job14_RowsMissingInSQL_AreFetchedAgain()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        await h.StartAndCycleAsync();
+        // The lowest row version, so the delta watermark does not move.
+        await h.ExecuteAsync($"delete from \"{h.EnvironmentCode}\".customer where syncrowversion = (select min(syncrowversion) from \"{h.EnvironmentCode}\".customer where companycode = 'CRONUS')");
+
+        await h.CycleAsync();
+
+        Assert.Equal(3, await CountAsync(h, "customer", "CRONUS"));
+        Assert.Contains(await h.RowsAsync("select message from bc2sql.log where environment_code = @env and type = 'Info'"), r => ((string)r[0]!).StartsWith("Verify (count) added 1 missing records to table customer, company CRONUS"));
+    }
+
+    [Fact]
+    public async Task Job15And16_RecentChangeVerify_ActiveEveryFiveMinutes_RestNightlyWithStatistics()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        DateTimeOffset day = new(DateTimeOffset.Now.Date.AddDays(1), TimeZoneInfo.Local.GetUtcOffset(DateTimeOffset.Now.Date.AddDays(1)));
+        h.Clock.Now = day.AddHours(1);
+        await h.StartAndCycleAsync();
+        h.Edit(d => { foreach (BcRecord r in d.Records) r.ModifiedAt = DateTime.UtcNow; });
+        string schema = h.EnvironmentCode;
+        async Task Outdate() => await h.ExecuteAsync($"update \"{schema}\".sales_header set syncrowversion = 1 where no_ = 'C101001'; update \"{schema}\".customer set syncrowversion = 1 where no_ = 'C10000';");
+        Task<long> Version(string table, string no) => h.ScalarAsync<long>($"select syncrowversion from \"{schema}\".{table} where no_ = @p0", no);
+
+        // 01:03: within five minutes of the last active verify, before the nightly hour.
+        await Outdate();
+        h.Clock.Now = day.AddHours(1).AddMinutes(3);
+        await h.CycleAsync();
+        Assert.Equal(1L, await Version("sales_header", "C101001"));
+
+        // 01:06: the active table 36 is verified, the inactive table 18 waits for the night.
+        h.Clock.Now = day.AddHours(1).AddMinutes(6);
+        await h.CycleAsync();
+        Assert.NotEqual(1L, await Version("sales_header", "C101001"));
+        Assert.Equal(1L, await Version("customer", "C10000"));
+        Assert.Null((await h.RowsAsync("select last_vacuum from pg_stat_user_tables where schemaname = @env and relname = 'customer'"))[0][0]);
+
+        // 02:00: the nightly verify and VACUUM ANALYZE run once.
+        h.Clock.Now = day.AddHours(2);
+        await h.CycleAsync();
+        Assert.NotEqual(1L, await Version("customer", "C10000"));
+        object? vacuumed = null;
+        for (int i = 0; i < 50 && vacuumed == null; i++)
+        {
+            await Task.Delay(100);
+            vacuumed = (await h.RowsAsync("select last_vacuum from pg_stat_user_tables where schemaname = @env and relname = 'customer'"))[0][0];
+        }
+        Assert.NotNull(vacuumed);
+
+        await h.ExecuteAsync($"update \"{schema}\".customer set syncrowversion = 1 where no_ = 'C10000'");
+        h.Clock.Now = day.AddHours(3);
+        await h.CycleAsync();
+        Assert.Equal(1L, await Version("customer", "C10000"));
+        Assert.Empty(await h.ErrorsAsync());
+    }
+
+    [Fact]
+    public async Task Job17_StatusGoesBackToBC()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        await h.StartAndCycleAsync();
+
+        List<BcStatusInput> inputs = h.Data().StatusInputs;
+        BcStatusInput customer = inputs.Single(s => s.TableID == 18 && s.CompanyID == Cronus);
+        Assert.Equal(3, customer.NoOfRecords);
+        Assert.Equal(new DateTime(2026, 12, 3, 11, 15, 0, DateTimeKind.Utc), customer.LastModified!.Value.ToUniversalTime());
+        Assert.Equal(5, inputs.Count);
+        BcStatusInput general = inputs.Single(s => s.TableID == 0);
+        Assert.Equal(Guid.Empty, general.CompanyID);
+        Assert.True(general.LastSynch > DateTime.UtcNow.AddMinutes(-5));
+    }
 }
