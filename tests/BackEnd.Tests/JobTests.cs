@@ -411,4 +411,66 @@ public class JobTests
         Assert.Equal(Guid.Empty, general.CompanyID);
         Assert.True(general.LastSynch > DateTime.UtcNow.AddMinutes(-5));
     }
+
+    private static string FirstCustomerPageEnd(Harness h)
+        => h.Data().Records.Where(r => r.TableId == 18 && r.CompanyId == Cronus).Select(r => r.SystemId.ToString()).Order(StringComparer.Ordinal).ElementAt(1);
+
+    [Fact]
+    public async Task Job18_ErrorsGoToTheLogTable_AndToTheRemoteLogWhenBCAsks()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        h.Edit(d => d.FailDataPageAt = FirstCustomerPageEnd(h));
+
+        await h.StartAndCycleAsync();
+
+        string error = Assert.Single(await h.ErrorsAsync(), e => e.StartsWith("Recreate Table failed: Customer"));
+        string remoteLog = Path.Combine(h.Folder, "remote-log.jsonl");
+        JsonObject entry = JsonNode.Parse(File.ReadLines(remoteLog).Single())!.AsObject();
+        Assert.Equal(("demo-tenant", "Error"), (entry["tenantId"]!.GetValue<string>(), entry["type"]!.GetValue<string>()));
+        Assert.StartsWith("Recreate Table failed: Customer", entry["message"]!.GetValue<string>());
+
+        h.Edit(d => d.Setup["sendErrorLogs"] = false);
+        await h.CycleAsync();
+        Assert.Equal(2, (await h.ErrorsAsync()).Count);
+        Assert.Single(File.ReadLines(remoteLog));
+    }
+
+    private static List<JsonObject> Outbox(Harness h, long templateId)
+        => Directory.Exists(h.Outbox)
+            ? Directory.GetFiles(h.Outbox).Select(f => JsonNode.Parse(File.ReadAllText(f))!.AsObject()).Where(m => m["templateId"]!.GetValue<long>() == templateId).ToList()
+            : new List<JsonObject>();
+
+    [Fact]
+    public async Task Job19_AlertsReachEachRecipientAfterItsInterval_AndOneDigestADay()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        h.Edit(d => d.FailDataPageAt = FirstCustomerPageEnd(h));
+
+        await h.StartAndCycleAsync();
+        List<JsonObject> alerts = Outbox(h, 45568713);
+        Assert.Equal(new[] { "finance@example.com", "ops@example.com" }, alerts.Select(a => a["to"]!.GetValue<string>()).Order());
+        Assert.StartsWith("Recreate Table failed: Customer", alerts[0]["templateModel"]!["errors"]![0]!["message"]!.GetValue<string>());
+
+        // The same failure again within the interval: no second alert; the digest stays one a day.
+        await h.CycleAsync();
+        Assert.Equal(2, Outbox(h, 45568713).Count);
+        Assert.Equal(DateTime.Now.Hour >= 7 ? 2 : 0, Outbox(h, 45568712).Count);
+    }
+
+    [Fact]
+    public async Task Job19_ExcludedErrors_SendNoAlert_AndABadAddressIsRefused()
+    {
+        await using Harness h = await Harness.CreateAsync();
+        h.Edit(d => d.LogEmails.Add(new BcLogEmail { Email = "not-an-address", NotifyInterval = 0 }));
+        await h.StartAndCycleAsync();
+        await h.Service<WorkerService.Interface.IHeartBeatService>(s => s.LogError("Tenant under maintenance, try later"));
+
+        await h.CycleAsync();
+
+        Assert.Empty(Outbox(h, 45568713));
+        await h.Service<WorkerService.Interface.IHeartBeatService>(s => s.LogError("Something broke"));
+        await h.CycleAsync();
+        Assert.Equal(new[] { "finance@example.com", "ops@example.com" }, Outbox(h, 45568713).Select(a => a["to"]!.GetValue<string>()).Order());
+        Assert.Contains(await h.RowsAsync("select message from bc2sql.log where environment_code = @env and type = 'Warning'"), r => ((string)r[0]!).Contains("to not-an-address failed: 300"));
+    }
 }
