@@ -71,7 +71,7 @@ namespace MSSQL
             await command.ExecuteNonQueryAsync();
         }
 
-        private string BuildDropTableCommand(string tableName, string schemaName)
+        internal string BuildDropTableCommand(string tableName, string schemaName)
         {
             var sb = new StringBuilder();
             sb.Append("DROP TABLE " + "[" + schemaName + "].[" + tableName + "]");
@@ -142,7 +142,7 @@ namespace MSSQL
         /// field named "$systemId" after conversion. Without it the CREATE fails. The indexes also
         /// expect a SystemModifiedAt column to be present.
         /// </summary>
-        private string BuildCreateTableCommand(TableSchema table, string schemaName)
+        internal string BuildCreateTableCommand(TableSchema table, string schemaName)
         {
             var tableName = _sqlUtilities.HandleInvalidCharIdentifiers(table.TableName);
 
@@ -649,7 +649,7 @@ namespace MSSQL
             return "[" + name.Replace("]", "]]") + "]";
         }
 
-        private SqlCommand BuildDataRecordDeleteCommand(string tableName, string companyCode, string schemaName)
+        internal SqlCommand BuildDataRecordDeleteCommand(string tableName, string companyCode, string schemaName)
         {
             var cmd = new SqlCommand() { CommandTimeout = DataRecordDeleteCommandTimeoutSeconds };
             StringBuilder sb = new();
@@ -662,7 +662,7 @@ namespace MSSQL
             return cmd;
         }
 
-        private SqlCommand BuildTableIsEmptyCommand(string tableName)
+        internal SqlCommand BuildTableIsEmptyCommand(string tableName)
         {
             var cmd = new SqlCommand();
             StringBuilder sb = new();

@@ -51,7 +51,7 @@ public sealed class Harness : IAsyncDisposable
         BcUrl = bcUrl;
     }
 
-    public static async Task<Harness> CreateAsync(string provider = "PostgreSQL")
+    public static async Task<Harness> CreateAsync(string provider = "PostgreSQL", Dictionary<string, string?>? settings = null)
     {
         string folder = Directory.CreateTempSubdirectory("backend-test").FullName;
         string dataFile = Path.Combine(folder, "bc-data.json");
@@ -59,11 +59,11 @@ public sealed class Harness : IAsyncDisposable
         WebApplication standIn = StandIn.Build(["--urls", "http://127.0.0.1:0", "--DataFile", dataFile, "--Logging:LogLevel:Default", "Warning"]);
         await standIn.StartAsync();
         Harness harness = new(standIn, standIn.Urls.First(), folder);
-        await harness.BuildProgramAsync(provider);
+        await harness.BuildProgramAsync(provider, settings);
         return harness;
     }
 
-    private async Task BuildProgramAsync(string provider)
+    private async Task BuildProgramAsync(string provider, Dictionary<string, string?>? settings)
     {
         Environment.SetEnvironmentVariable("POSTMARK_OUTBOX", Outbox);
         HostApplicationBuilder builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
@@ -77,6 +77,7 @@ public sealed class Harness : IAsyncDisposable
             ["RemoteLogUrl"] = BcUrl + "/remote-log",
             ["Logging:LogLevel:Default"] = "Warning"
         });
+        builder.Configuration.AddInMemoryCollection(settings ?? new());
         Program.AddServices(builder.Services, builder.Configuration);
         builder.Services.AddHostedService<Worker>();
         builder.Services.AddSingleton<TimeProvider>(Clock);
