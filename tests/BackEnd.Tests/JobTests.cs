@@ -255,6 +255,7 @@ public class JobTests
             customer.Fields.RemoveAll(f => f.FieldNo == 39);
             customer.Fields.Single(f => f.FieldNo == 2).FieldLength = 150;
             customer.Fields.Add(new BcField { FieldNo = 102, FieldName = "E-Mail", FieldType = "Text", FieldLength = 80 });
+            d.Tables.Single(t => t.TableId == 36).Fields.Single(f => f.FieldNo == 60).FieldType = "Integer";
             foreach (BcRecord r in d.Records.Where(r => r.TableId == 18))
             {
                 r.Values["102"] = JsonSerializer.SerializeToElement("info@example.com");
@@ -268,6 +269,8 @@ public class JobTests
         Assert.Contains(columns, c => (string)c[0]! == "e_mail");
         Assert.Equal(150, await h.ScalarAsync<int>("select character_maximum_length from information_schema.columns where table_schema = @env and table_name = 'customer' and column_name = 'name'"));
         Assert.Equal(3, await h.ScalarAsync<int>($"select count(*) from \"{h.EnvironmentCode}\".customer where e_mail = 'info@example.com' and companycode = 'CRONUS'"));
+        Assert.Contains(await ColumnsAsync(h, "sales_header"), c => (string)c[0]! == "amount" && (string)c[1]! == "integer");
+        Assert.Equal(1250, await h.ScalarAsync<int>($"select amount from \"{h.EnvironmentCode}\".sales_header where no_ = 'C101001'"));
         Assert.Empty(await h.ErrorsAsync());
     }
 
