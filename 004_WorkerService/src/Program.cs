@@ -27,7 +27,6 @@ namespace WorkerService
         /// </summary>
         public static void AddServices(IServiceCollection services, IConfiguration configuration)
         {
-            services.Configure<DbOptions>(configuration.GetSection("DbOptions"));
             DbOptions dbOptions = configuration.GetSection("DbOptions").Get<DbOptions>() ?? new DbOptions();
 
             switch (dbOptions.Provider)
