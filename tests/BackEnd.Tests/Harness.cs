@@ -117,6 +117,15 @@ public sealed class Harness : IAsyncDisposable
         File.WriteAllText(DataFile, JsonSerializer.Serialize(data, DataJson));
     }
 
+    /// <summary>
+    /// Page size 2: the first company's first customer page ends at its second SystemId in order.
+    /// </summary>
+    public string FirstCustomerPageEnd()
+    {
+        BcData data = Data();
+        return data.Records.Where(r => r.TableId == 18 && r.CompanyId == data.Companies[0].Id).Select(r => r.SystemId.ToString()).Order(StringComparer.Ordinal).ElementAt(1);
+    }
+
     public async Task ExecuteAsync(string sql, params object[] values)
     {
         await using NpgsqlConnection connection = new(ConnectionString);
@@ -130,7 +139,7 @@ public sealed class Harness : IAsyncDisposable
     {
         await using NpgsqlConnection connection = new(ConnectionString);
         await connection.OpenAsync();
-        await using NpgsqlCommand command = new(sql.Replace("{env}", EnvironmentCode), connection);
+        await using NpgsqlCommand command = new(sql, connection);
         for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("p" + i, values[i]);
         command.Parameters.AddWithValue("env", EnvironmentCode);
         List<object?[]> rows = new();

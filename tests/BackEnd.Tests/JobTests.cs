@@ -278,9 +278,7 @@ public class JobTests
     public async Task Job11_InterruptedRecreate_ResumesFromItsCheckpoint()
     {
         await using Harness h = await Harness.CreateAsync();
-        BcData data = h.Data();
-        // Page size 2: the first CRONUS customer page ends at the second SystemId in order.
-        string firstPageEnd = data.Records.Where(r => r.TableId == 18 && r.CompanyId == Cronus).Select(r => r.SystemId.ToString()).Order(StringComparer.Ordinal).ElementAt(1);
+        string firstPageEnd = h.FirstCustomerPageEnd();
         h.Edit(d => d.FailDataPageAt = firstPageEnd);
 
         await h.StartAndCycleAsync();
@@ -415,14 +413,11 @@ public class JobTests
         Assert.True(general.LastSynch > DateTime.UtcNow.AddMinutes(-5));
     }
 
-    private static string FirstCustomerPageEnd(Harness h)
-        => h.Data().Records.Where(r => r.TableId == 18 && r.CompanyId == Cronus).Select(r => r.SystemId.ToString()).Order(StringComparer.Ordinal).ElementAt(1);
-
     [Fact]
     public async Task Job18_ErrorsGoToTheLogTable_AndToTheRemoteLogWhenBCAsks()
     {
         await using Harness h = await Harness.CreateAsync();
-        h.Edit(d => d.FailDataPageAt = FirstCustomerPageEnd(h));
+        h.Edit(d => d.FailDataPageAt = h.FirstCustomerPageEnd());
 
         await h.StartAndCycleAsync();
 
@@ -447,7 +442,7 @@ public class JobTests
     public async Task Job19_AlertsReachEachRecipientAfterItsInterval_AndOneDigestADay()
     {
         await using Harness h = await Harness.CreateAsync();
-        h.Edit(d => d.FailDataPageAt = FirstCustomerPageEnd(h));
+        h.Edit(d => d.FailDataPageAt = h.FirstCustomerPageEnd());
 
         await h.StartAndCycleAsync();
         List<JsonObject> alerts = Outbox(h, 45568713);

@@ -54,7 +54,7 @@ public class RuleTests
     public async Task AFailedRemotePost_LeavesTheLocalLogIntact()
     {
         await using Harness h = await Harness.CreateAsync(settings: new() { ["RemoteLogUrl"] = "http://127.0.0.1:1/remote-log" });
-        h.Edit(d => d.FailDataPageAt = d.Records.Where(r => r.TableId == 18 && r.CompanyId == d.Companies[0].Id).Select(r => r.SystemId.ToString()).Order(StringComparer.Ordinal).ElementAt(1));
+        h.Edit(d => d.FailDataPageAt = h.FirstCustomerPageEnd());
 
         await h.StartAndCycleAsync();
 
