@@ -683,9 +683,8 @@ public class MSSQLConfigRepository : ISQLConfigRepository
     }
 
     /// <summary>
-    /// The existence check looks only at pending rows for this table and company. The update itself
-    /// matches on table, company and environment alone, so rows of that pair that already have a
-    /// Recreated value get the new time as well.
+    /// The existence check and the update both look only at pending rows for this table and
+    /// company, so an earlier request's Recreated time stays.
     /// </summary>
     public async Task UpdateTableToReCreate(int tableId, Guid companyId)
     {
@@ -696,7 +695,7 @@ public class MSSQLConfigRepository : ISQLConfigRepository
 
         using var connection = CreateConnection();
         using var command = new SqlCommand(
-            "UPDATE [BC2SQL].[TableReCreate] SET [Recreated] = @Recreated Where [Table ID] = @TableId AND [Company ID] = @CompanyId AND [EnvironmentCode] = @EnvironmentCode",
+            "UPDATE [BC2SQL].[TableReCreate] SET [Recreated] = @Recreated Where [Table ID] = @TableId AND [Company ID] = @CompanyId AND [Recreated] is null AND [EnvironmentCode] = @EnvironmentCode",
             connection);
         command.Parameters.Add(_sqlUtilities.CreateSqlParameterInteger("TableId", tableId));
         command.Parameters.Add(_sqlUtilities.CreateSqlParameterDateTime("Recreated", DateTime.Now));

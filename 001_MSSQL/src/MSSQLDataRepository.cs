@@ -423,7 +423,7 @@ namespace MSSQL
 
             // The emptiness test counts every company, not just tableData.CompanyCode. A table
             // that holds another company's rows always takes the MERGE path.
-            if (await TableIsEmpty(connection, tableData.TableName))
+            if (await TableIsEmpty(connection, _sqlUtilities.HandleInvalidCharIdentifiers(tableData.TableName)))
             {
                 await BulkInsertData(connection, tableData, _dataSchema);
             }

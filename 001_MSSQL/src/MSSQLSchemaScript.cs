@@ -195,7 +195,7 @@ END;",
     ALTER TABLE [BC2SQL].[Log] ADD [EnvironmentCode] [nvarchar](50) NOT NULL CONSTRAINT [DF_BC2SQLLog_EnvironmentCode] DEFAULT 'dbo';",
             @"IF COL_LENGTH('BC2SQL.TableReCreate','EnvironmentCode') IS NULL
     ALTER TABLE [BC2SQL].[TableReCreate] ADD [EnvironmentCode] [nvarchar](50) NOT NULL CONSTRAINT [DF_BC2SQLTableReCreate_EnvironmentCode] DEFAULT 'dbo';",
-            @"IF COL_LENGTH('BC2SQL.TenantSetup','EnvironmentCode') IS NULL
+            @"IF OBJECT_ID('BC2SQL.TenantSetup', 'U') IS NOT NULL AND COL_LENGTH('BC2SQL.TenantSetup','EnvironmentCode') IS NULL
     ALTER TABLE [BC2SQL].[TenantSetup] ADD [EnvironmentCode] [nvarchar](50) NOT NULL CONSTRAINT [DF_TenantSetup_EnvironmentCode] DEFAULT 'dbo';",
             @"IF COL_LENGTH('BC2SQL.LogEmail','LastDigest') IS NULL
     ALTER TABLE [BC2SQL].[LogEmail] ADD [LastDigest] [datetime] NULL;",
@@ -259,7 +259,7 @@ BEGIN
 
     DECLARE @TablesToClear TABLE (TableName SYSNAME);
     INSERT INTO @TablesToClear (TableName)
-    VALUES (N'Company'), (N'Field'), (N'Log'), (N'LogEmail'), (N'Table'), (N'TableReCreate'), (N'TableReCreateProgress');
+    VALUES (N'Company'), (N'Field'), (N'Log'), (N'LogEmail'), (N'LogEmailExclusion'), (N'Table'), (N'TableReCreate'), (N'TableReCreateProgress');
 
     DECLARE @tbl SYSNAME;
 
