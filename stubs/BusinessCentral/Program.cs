@@ -148,8 +148,10 @@ namespace BusinessCentral
             return filter;
         }
 
-        // Collections whose payload travels as a JSON string in value[0].JsonResponse.
-        private static IResult Envelope(object payload) => Json(new { value = new[] { new { JsonResponse = JsonSerializer.Serialize(payload) } } });
+        // Collections whose payload travels as a JSON string in value[0].JsonResponse; the entry also
+        // carries the reply's time in Unix milliseconds (read by the system-id replies as unixMs).
+        private static IResult Envelope(object payload)
+            => Json(new { value = new[] { new { unixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), JsonResponse = JsonSerializer.Serialize(payload) } } });
 
         private static long SafeRowVersion(BcData data) => data.Records.Count == 0 ? 0 : data.Records.Max(r => r.RowVersion);
 

@@ -26,7 +26,7 @@ namespace BC.Response
         public int tableID { get; set; }
         public string companyId { get; set; }
 
-        public int unixMs { get; set; }
+        public long unixMs { get; set; }
 
         public string JsonResponse { get; set; }
     }
