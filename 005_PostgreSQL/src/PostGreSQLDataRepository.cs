@@ -826,9 +826,9 @@ namespace PostgreSQL
         }
 
         /// <summary>
-        /// Types not listed here, such as code, text, option and media, are written as text. The
-        /// target column's own type then decides how the value is taken in, which works for the
-        /// varchar-mapped types.
+        /// Types not listed here, such as code, text and option, are written as text. The target
+        /// column's own type then decides how the value is taken in, which works for the
+        /// varchar-mapped types. Media and mediaset columns are uuid, so they are written as guids.
         /// </summary>
         public BcFieldType MapBcType(string? type) => type?.ToLowerInvariant() switch
         {
@@ -837,7 +837,7 @@ namespace PostgreSQL
             "date" => BcFieldType.Date,
             "datetime" => BcFieldType.DateTime,
             "time" => BcFieldType.Time,
-            "guid" => BcFieldType.Guid,
+            "guid" or "media" or "mediaset" => BcFieldType.Guid,
             "integer" => BcFieldType.Integer,
             "biginteger" => BcFieldType.Bigint,
             "duration" => BcFieldType.Duration,

@@ -241,7 +241,7 @@ BEGIN
         ALTER TABLE bc2sql.table_recreate ADD COLUMN environment_code VARCHAR(50) NOT NULL DEFAULT 'public';
     END IF;
 
-    IF NOT EXISTS (SELECT 1 FROM information_schema.columns
+    IF to_regclass('bc2sql.tenant_setup') IS NOT NULL AND NOT EXISTS (SELECT 1 FROM information_schema.columns
                    WHERE table_schema='bc2sql' AND table_name='tenant_setup' AND column_name='environment_code') THEN
         ALTER TABLE bc2sql.tenant_setup ADD COLUMN environment_code VARCHAR(50) NOT NULL DEFAULT 'public';
     END IF;
@@ -588,7 +588,7 @@ $$;
                 {
                     CompanyId = reader.GetGuid(reader.GetOrdinal("company_id")),
                     CompanyName = reader.GetString(reader.GetOrdinal("company_name")),
-                    CompanyCode = reader.GetString(reader.GetOrdinal("company_code")),
+                    CompanyCode = reader.IsDBNull(reader.GetOrdinal("company_code")) ? null : reader.GetString(reader.GetOrdinal("company_code")),
                     IncludeCompany = reader.GetBoolean(reader.GetOrdinal("include_company"))
                 });
             }
@@ -886,7 +886,7 @@ $$;
             await using var cmd = new NpgsqlCommand(@"
             update bc2sql.table_recreate
             set recreated = @recreated
-            where table_id = @table_id and company_id = @company_id and environment_code = @environment_code;", connection);
+            where table_id = @table_id and company_id = @company_id and recreated is null and environment_code = @environment_code;", connection);
             cmd.Parameters.Add("@table_id", NpgsqlDbType.Integer).Value = tableId;
             cmd.Parameters.Add("@company_id", NpgsqlDbType.Uuid).Value = companyId;
             cmd.Parameters.Add("@recreated", NpgsqlDbType.TimestampTz).Value = System.DateTime.UtcNow;

@@ -182,7 +182,7 @@ BEGIN
         ALTER TABLE bc2sql.table_recreate ADD COLUMN environment_code VARCHAR(50) NOT NULL DEFAULT 'public';
     END IF;
 
-    IF NOT EXISTS (SELECT 1 FROM information_schema.columns
+    IF to_regclass('bc2sql.tenant_setup') IS NOT NULL AND NOT EXISTS (SELECT 1 FROM information_schema.columns
                    WHERE table_schema='bc2sql' AND table_name='tenant_setup' AND column_name='environment_code') THEN
         ALTER TABLE bc2sql.tenant_setup ADD COLUMN environment_code VARCHAR(50) NOT NULL DEFAULT 'public';
     END IF;

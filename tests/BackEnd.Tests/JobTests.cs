@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using BusinessCentral;
+using WorkerService.Interface;
 using Xunit;
 
 namespace BackEnd.Tests;
@@ -41,6 +42,17 @@ public class JobTests
         await h.StartAndCycleAsync();
         Assert.Equal(Shared.SQL.LogEmailExclusionDefaults.Defaults.Length, await h.ScalarAsync<int>("select count(*) from bc2sql.log_email_exclusion where environment_code = @env"));
         Assert.Equal(errorsBefore, (await h.ErrorsAsync()).Count);
+
+        // An install whose setup table is not there yet migrates as well.
+        await h.ExecuteAsync("alter table bc2sql.tenant_setup rename to tenant_setup_kept");
+        try
+        {
+            await h.Service<IHeartBeatService>(s => s.EnsureBC2SQLTables());
+        }
+        finally
+        {
+            await h.ExecuteAsync("alter table bc2sql.tenant_setup_kept rename to tenant_setup");
+        }
     }
 
     private static readonly Guid Cronus = Guid.Parse("6513270e-269e-4d37-b2a7-4de452e6b438");
@@ -177,7 +189,7 @@ public class JobTests
         await h.CycleAsync();
         Assert.Equal(3, await CountAsync(h, "sales_header", "FABRIKAM"));
 
-        // A new code and a new name; a new company; a removed company.
+        // A new code and a new name; a new company; an excluded one with no code yet; a removed company.
         Guid added = Guid.NewGuid();
         h.Edit(d =>
         {
@@ -186,10 +198,11 @@ public class JobTests
             cronus.Name = "CRONUS Renamed";
             d.Companies.RemoveAll(c => c.Id == Fabrikam);
             d.Companies.Add(new BcCompany { Id = added, Name = "Contoso", DisplayName = "Contoso", Code = "CONTOSO", Include = true });
+            d.Companies.Add(new BcCompany { Id = Guid.NewGuid(), Name = "Uncoded", DisplayName = "Uncoded", Code = null!, Include = false });
         });
         await h.CycleAsync();
         List<object?[]> companies = await h.RowsAsync("select company_name, company_code from bc2sql.company where environment_code = @env order by company_code");
-        Assert.Equal(new[] { "Contoso:CONTOSO", "CRONUS Renamed:CRONUS2" }, companies.Select(r => $"{r[0]}:{r[1]}"));
+        Assert.Equal(new[] { "Contoso:CONTOSO", "CRONUS Renamed:CRONUS2", "Uncoded:" }, companies.Select(r => $"{r[0]}:{r[1]}"));
         Assert.Equal(0, await CountAsync(h, "customer", "FABRIKAM"));
         Assert.Equal(2, (await h.RowsAsync("select 1 from bc2sql.table_recreate where environment_code = @env and reason = 'Company Code Changed'")).Count);
         await h.CycleAsync();
@@ -249,16 +262,19 @@ public class JobTests
     {
         await using Harness h = await Harness.CreateAsync();
         await h.StartAndCycleAsync();
+        Guid image = Guid.NewGuid();
         h.Edit(d =>
         {
             BcTable customer = d.Tables.Single(t => t.TableId == 18);
             customer.Fields.RemoveAll(f => f.FieldNo == 39);
             customer.Fields.Single(f => f.FieldNo == 2).FieldLength = 150;
             customer.Fields.Add(new BcField { FieldNo = 102, FieldName = "E-Mail", FieldType = "Text", FieldLength = 80 });
+            customer.Fields.Add(new BcField { FieldNo = 140, FieldName = "Image", FieldType = "Media" });
             d.Tables.Single(t => t.TableId == 36).Fields.Single(f => f.FieldNo == 60).FieldType = "Integer";
             foreach (BcRecord r in d.Records.Where(r => r.TableId == 18))
             {
                 r.Values["102"] = JsonSerializer.SerializeToElement("info@example.com");
+                r.Values["140"] = JsonSerializer.SerializeToElement(image);
             }
         });
 
@@ -268,7 +284,7 @@ public class JobTests
         Assert.DoesNotContain(columns, c => (string)c[0]! == "blocked");
         Assert.Contains(columns, c => (string)c[0]! == "e_mail");
         Assert.Equal(150, await h.ScalarAsync<int>("select character_maximum_length from information_schema.columns where table_schema = @env and table_name = 'customer' and column_name = 'name'"));
-        Assert.Equal(3, await h.ScalarAsync<int>($"select count(*) from \"{h.EnvironmentCode}\".customer where e_mail = 'info@example.com' and companycode = 'CRONUS'"));
+        Assert.Equal(3, await h.ScalarAsync<int>($"select count(*) from \"{h.EnvironmentCode}\".customer where e_mail = 'info@example.com' and image = @p0 and companycode = 'CRONUS'", image));
         Assert.Contains(await ColumnsAsync(h, "sales_header"), c => (string)c[0]! == "amount" && (string)c[1]! == "integer");
         Assert.Equal(1250, await h.ScalarAsync<int>($"select amount from \"{h.EnvironmentCode}\".sales_header where no_ = 'C101001'"));
         Assert.Empty(await h.ErrorsAsync());
