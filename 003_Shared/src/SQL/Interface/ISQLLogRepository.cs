@@ -13,7 +13,7 @@ public interface ISQLLogRepository
     /// </summary>
     Task CreateLogEntry(string type, string message, string innerMessage, string stackTrace);
     Task<LogEntry> GetLastestErrorLogEntry();
-    // Error entries since the given UTC checkpoint, oldest first, capped at maxRows; used by the
+    // Error entries since the given local-time checkpoint, newest first, capped at maxRows; used by the
     // Heartbeat alert to aggregate a flood into one email with a per-signature digest.
     Task<List<LogEntry>> GetUnexcludedErrorLogEntriesSince(DateTime since, int maxRows);
 }
