@@ -299,9 +299,10 @@ public class JobTests
 
         await h.StartAndCycleAsync();
         Assert.Contains(await h.ErrorsAsync(), e => e.Contains("Recreate Table failed: Customer"));
-        List<object?[]> progress = await h.RowsAsync("select last_position, records_fetched, company_completed from bc2sql.table_recreate_progress where environment_code = @env and table_id = 18");
+        // The companies come in the warehouse's row order, so the other one may have completed first.
+        List<object?[]> progress = await h.RowsAsync("select last_position, records_fetched, company_completed from bc2sql.table_recreate_progress where environment_code = @env and table_id = 18 and company_id = @p0", Cronus);
         Assert.Equal(new object?[] { firstPageEnd, 2, false }, Assert.Single(progress));
-        Assert.Equal(2, await h.ScalarAsync<int>($"select count(*) from \"{h.EnvironmentCode}__stg\".customer"));
+        Assert.Equal(2, await h.ScalarAsync<int>($"select count(*) from \"{h.EnvironmentCode}__stg\".customer where companycode = 'CRONUS'"));
 
         h.Edit(d => d.FailDataPageAt = null);
         await h.CycleAsync();
