@@ -1,5 +1,5 @@
 -- Setup tables of the SQL Server warehouse (the installer's job; EnsureBC2SQLTables creates the rest).
--- Run once against the warehouse database:   sqlcmd -d BC2SQL -i 001_MSSQL/setup.sql
+-- Run once against the warehouse database:   sqlcmd -d BC2SQL -i MSSQL/setup.sql
 -- then add one row per environment, in TenantSetup for BC online or in OnPremSetup for BC on-prem
 -- (never both); EnvironmentCode is the setting "EnvironmentCode":
 --   INSERT INTO [BC2SQL].[TenantSetup] ([EnvironmentCode],[ClientId],[ClientSecret],[AADTenantId],[EnvironmentName])
