@@ -175,22 +175,22 @@ namespace MSSQL
             // example pk_Item_20240101120000123. Two creations of the same table within one
             // millisecond would clash.
             var uniqueTimestamp = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
-            var pkRandomName = $"pk_{tableName}_{uniqueTimestamp}";
-            sb.AppendLine($"CONSTRAINT [{pkRandomName}] PRIMARY KEY ([$systemId], [CompanyCode])");
+            var pkName = $"pk_{tableName}_{uniqueTimestamp}";
+            sb.AppendLine($"CONSTRAINT [{pkName}] PRIMARY KEY ([$systemId], [CompanyCode])");
             sb.AppendLine(");");
 
             sb.AppendLine();
 
-            var indexRandomName = $"IX_{tableName}_{uniqueTimestamp}";
+            var indexName = $"IX_{tableName}_{uniqueTimestamp}";
 
             // These two indexes lead with CompanyCode because every status, stale and
             // max-row-version query filters on one company first.
             sb.AppendLine(
-                $"CREATE NONCLUSTERED INDEX [{indexRandomName}_SystemModifiedAt_CompanyCode] " +
+                $"CREATE NONCLUSTERED INDEX [{indexName}_SystemModifiedAt_CompanyCode] " +
                 $"ON [{schemaName}].[{tableName}] ([CompanyCode],[SystemModifiedAt]);");
 
             sb.AppendLine(
-                $"CREATE NONCLUSTERED INDEX [{indexRandomName}_SyncRowVersion_CompanyCode] " +
+                $"CREATE NONCLUSTERED INDEX [{indexName}_SyncRowVersion_CompanyCode] " +
                 $"ON [{schemaName}].[{tableName}] ([CompanyCode],[SyncRowVersion]);");
 
             return sb.ToString();
@@ -281,10 +281,10 @@ namespace MSSQL
             sb.Append("[");
             sb.Append(_sqlUtilities.HandleInvalidCharIdentifiers(field.FieldName));
             sb.Append("] ");
-            var updateQuery = sb.ToString();
+            var dropColumnQuery = sb.ToString();
 
             using var connection = CreateConnection();
-            using var command = new SqlCommand(updateQuery, connection);
+            using var command = new SqlCommand(dropColumnQuery, connection);
             connection.Open();
             await command.ExecuteNonQueryAsync();
         }
@@ -609,8 +609,7 @@ namespace MSSQL
             }
 
             // ③ Get system ID column name and all column names
-            var sysIdField = tableData.Records.First().Fields.First(f => f.SystemId);
-            var sysIdCol = sysIdField.FieldName;
+            var sysIdCol = tableData.Records.First().Fields.First(f => f.SystemId).FieldName;
 
             var allCols = tableData.Records.First().Fields.Select(f => f.FieldName).ToList();
             // CompanyCode is not among the record fields. It is added so the MERGE inserts it and

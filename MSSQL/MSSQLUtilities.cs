@@ -19,11 +19,7 @@ namespace MSSQL
         /// </summary>
         public long ConvertToUnixEpochMs(DateTime lastModified)
         {
-            var utcDateTime = DateTime.SpecifyKind(lastModified, DateTimeKind.Utc);
-
-            var dateTimeOffSet = new DateTimeOffset(utcDateTime);
-
-            return dateTimeOffSet.ToUnixTimeMilliseconds();
+            return new DateTimeOffset(DateTime.SpecifyKind(lastModified, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
         }
 
         /// <summary>
@@ -121,7 +117,7 @@ namespace MSSQL
             return new SqlParameter(parameterName, SqlDbType.DateTime) { Value = parameterValue };
         }
 
-        public SqlParameter CreateSqlParameterBoolean(string parameterName, Boolean parameterValue)
+        public SqlParameter CreateSqlParameterBoolean(string parameterName, bool parameterValue)
         {
             return new SqlParameter(parameterName, SqlDbType.Bit) { Value = parameterValue };
         }
@@ -130,7 +126,7 @@ namespace MSSQL
         /// Matching ignores case. Types not listed are passed through unchanged as the SQL type
         /// name, so a new ERP type must be added here or it must already be a valid SQL type.
         /// </summary>
-        public String MapToSQLDataType(string bcFieldType)
+        public string MapToSQLDataType(string bcFieldType)
         {
             switch (bcFieldType.ToLower())
             {

@@ -129,61 +129,54 @@ namespace MSSQL
             if (raw is null || raw is DBNull)
                 return DBNull.Value;
 
-            try
+            switch (col.Type)
             {
-                switch (col.Type)
-                {
-                    case BcFieldType.Decimal:
-                        if (raw is decimal dec) return dec;
-                        return Convert.ToDecimal(raw, _culture);
+                case BcFieldType.Decimal:
+                    if (raw is decimal dec) return dec;
+                    return Convert.ToDecimal(raw, _culture);
 
-                    case BcFieldType.Boolean:
-                        {
-                            if (raw is bool b) return b ? 1 : 0;
-                            // Only "true" or "1" (ignoring case and whitespace) become 1. Any
-                            // other text, "yes" included, becomes 0 and does not throw.
-                            var st = raw.ToString()!.Trim().ToLowerInvariant();
-                            return (st == "true" || st == "1") ? 1 : 0;
-                        }
+                case BcFieldType.Boolean:
+                    {
+                        if (raw is bool b) return b ? 1 : 0;
+                        // Only "true" or "1" (ignoring case and whitespace) become 1. Any
+                        // other text, "yes" included, becomes 0 and does not throw.
+                        var st = raw.ToString()!.Trim().ToLowerInvariant();
+                        return (st == "true" || st == "1") ? 1 : 0;
+                    }
 
-                    case BcFieldType.Date:
-                    case BcFieldType.DateTime:
-                        {
-                            // Uses the current thread culture, unlike the decimal and long
-                            // parsing, which is fixed to en-US.
-                            var parsed = Convert.ToDateTime(raw);
-                            return parsed < _sqlMinDate ? _sqlMinDate : parsed;
-                        }
+                case BcFieldType.Date:
+                case BcFieldType.DateTime:
+                    {
+                        // Uses the current thread culture, unlike the decimal and long
+                        // parsing, which is fixed to en-US.
+                        var parsed = Convert.ToDateTime(raw);
+                        return parsed < _sqlMinDate ? _sqlMinDate : parsed;
+                    }
 
-                    case BcFieldType.Guid:
-                        {
-                            if (raw is Guid g) return g;
-                            return Guid.Parse(raw.ToString()!);
-                        }
+                case BcFieldType.Guid:
+                    {
+                        if (raw is Guid g) return g;
+                        return Guid.Parse(raw.ToString()!);
+                    }
 
-                    case BcFieldType.BigInteger:
-                        if (raw is long l) return l;
-                        return long.Parse(raw.ToString()!, _culture);
+                case BcFieldType.BigInteger:
+                    if (raw is long l) return l;
+                    return long.Parse(raw.ToString()!, _culture);
 
-                    case BcFieldType.Duration:
-                        if (raw is long dur) return dur;
+                case BcFieldType.Duration:
+                    if (raw is long dur) return dur;
 
-                        var str = raw.ToString()!;
-                        // If the string is a plain number, treat as ms
-                        if (long.TryParse(str, out var ms)) return ms;
+                    var str = raw.ToString()!;
+                    // If the string is a plain number, treat as ms
+                    if (long.TryParse(str, out var ms)) return ms;
 
-                        // Otherwise parse as an ISO 8601 duration
-                        var ts = XmlConvert.ToTimeSpan(str);
-                        // The cast truncates any fractional milliseconds toward zero.
-                        return (long)ts.TotalMilliseconds;
+                    // Otherwise parse as an ISO 8601 duration
+                    var ts = XmlConvert.ToTimeSpan(str);
+                    // The cast truncates any fractional milliseconds toward zero.
+                    return (long)ts.TotalMilliseconds;
 
-                    default:
-                        return raw.ToString();
-                }
-            }
-            catch
-            {
-                throw;
+                default:
+                    return raw.ToString();
             }
         }
 
