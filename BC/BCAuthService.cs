@@ -27,11 +27,11 @@ namespace BC
     {
         private readonly HttpClient _httpClient;
 
+        private const string DefaultLoginUrl = "https://login.microsoftonline.com/";
         /// <summary>
         /// Token endpoint template; the placeholder is replaced with the tenant's AAD tenant id
         /// before each request.
         /// </summary>
-        private const string DefaultLoginUrl = "https://login.microsoftonline.com/";
         private const string Authority = "{AadTenantId}/oauth2/v2.0/token";
         private const string SaaSScope = "https://api.businesscentral.dynamics.com/.default";
 

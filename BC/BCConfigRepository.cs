@@ -297,11 +297,11 @@ namespace BC
             return setup;
         }
 
-        public async Task<BCStatus> ClearNewEnvironmentNameAsync(Setup BCSetup, TenantSetup tenantSetup)
+        public async Task<BCStatus> ClearNewEnvironmentNameAsync(Setup bcSetup, TenantSetup tenantSetup)
         {
             // Uses the etag of the setup the caller passes, so that setup must come from a recent
             // read. The patch options camel-case the property name to newEnvironmentName.
-            return await PatchSetupAsync(BCSetup, tenantSetup, new { NewEnvironmentName = string.Empty });
+            return await PatchSetupAsync(bcSetup, tenantSetup, new { NewEnvironmentName = string.Empty });
         }
 
         public async Task<BCStatus> ClearResetBC2SQLDatabaseAsync(TenantSetup tenantSetup)
@@ -337,10 +337,10 @@ namespace BC
         /// the fields it names. The etag check runs before any token request, so a setup without an
         /// etag never reaches the network.
         /// </summary>
-        private async Task<BCStatus> PatchSetupAsync<TBody>(Setup BCSetup, TenantSetup tenantSetup, TBody body)
+        private async Task<BCStatus> PatchSetupAsync<TBody>(Setup bcSetup, TenantSetup tenantSetup, TBody body)
         {
             BCStatus bcStatus = new();
-            if (string.IsNullOrWhiteSpace(BCSetup.Odataetag))
+            if (string.IsNullOrWhiteSpace(bcSetup.Odataetag))
             {
                 bcStatus.SetError("Cannot update " + SetupEndpoint + ": the setup record from Business Central carried no @odata.etag");
                 return bcStatus;
@@ -348,7 +348,7 @@ namespace BC
             // OData etags may be delivered JSON escaped (e.g. W/\"JzE3...==\"). The If-Match
             // header is sent verbatim, so it must be unescaped first. An already correct
             // value is left unchanged, because unescaping only affects backslash pairs.
-            string odataEtag = BCSetup.Odataetag.Replace("\\\"", "\"").Trim();
+            string odataEtag = bcSetup.Odataetag.Replace("\\\"", "\"").Trim();
 
             LoginResult login = await _auth.GetAccessTokenAsync(tenantSetup);
             if (login.ErrorInBCResponse)

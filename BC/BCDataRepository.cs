@@ -28,12 +28,12 @@ public class BCDataRepository : IBCDataRepository
     }
 
     /// <inheritdoc />
-    public async Task<TableData> GetTableData(TenantSetup tenantSetup, DataStatus newTableWithData)
+    public async Task<TableData> GetTableData(TenantSetup tenantSetup, DataStatus dataStatus)
     {
         TableData tableData = new()
         {
-            TableId = newTableWithData.TableId,
-            CompanyId = newTableWithData.CompanyId
+            TableId = dataStatus.TableId,
+            CompanyId = dataStatus.CompanyId
         };
         LoginResult loginResult = await _auth.GetAccessTokenAsync(tenantSetup);
         if (loginResult.ErrorInBCResponse)
@@ -45,7 +45,7 @@ public class BCDataRepository : IBCDataRepository
         {
             Uri bcUri = _urlBuilder.GetBCAPIGetUrl(tenantSetup, EndpointName, ApiVersion);
             // Table, company and paging position all come from the DataStatus passed in.
-            Uri dataRequestUri = _urlBuilder.BuildDataQueryUrl(bcUri, newTableWithData);
+            Uri dataRequestUri = _urlBuilder.BuildDataQueryUrl(bcUri, dataStatus);
 
             using HttpRequestMessage request = new(HttpMethod.Get, dataRequestUri);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", loginResult.AccessToken);

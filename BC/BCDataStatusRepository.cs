@@ -145,7 +145,7 @@ namespace BC
         /// Posts one table's sync progress. A successful response body is read but otherwise
         /// ignored.
         /// </summary>
-        public async Task<BCStatus> UpdateDataStatus(TenantSetup tenantSetup, BCStatusUpdate bCStatusUpdate)
+        public async Task<BCStatus> UpdateDataStatus(TenantSetup tenantSetup, BCStatusUpdate bcStatusUpdate)
         {
             var bcStatus = new BCStatus();
 
@@ -162,17 +162,17 @@ namespace BC
 
                 // Dates at or before the SQL minimum (1753-01-01) are treated as "never modified"
                 // and sent as null. A default DateTime of 0001-01-01, for example, becomes null.
-                DateTimeOffset? wantedLastModified = bCStatusUpdate.LastModified <= System.Data.SqlTypes.SqlDateTime.MinValue.Value
-                        ? (DateTimeOffset?)null
-                        : new DateTimeOffset(bCStatusUpdate.LastModified, TimeSpan.Zero);
+                DateTimeOffset? wantedLastModified = bcStatusUpdate.LastModified <= System.Data.SqlTypes.SqlDateTime.MinValue.Value
+                        ? null
+                        : new DateTimeOffset(bcStatusUpdate.LastModified, TimeSpan.Zero);
 
                 var bodyJson = Newtonsoft.Json.JsonConvert.SerializeObject(new Request.BC2SQLStatusRequest
                 {
-                    TableId = bCStatusUpdate.TableId,
-                    CompanyId = bCStatusUpdate.CompanyId,
-                    NoOfRecords = bCStatusUpdate.NoOfRecords,
+                    TableId = bcStatusUpdate.TableId,
+                    CompanyId = bcStatusUpdate.CompanyId,
+                    NoOfRecords = bcStatusUpdate.NoOfRecords,
                     LastModified = wantedLastModified,
-                    LastSynch = new(bCStatusUpdate.LastSynch, TimeSpan.Zero),
+                    LastSynch = new(bcStatusUpdate.LastSynch, TimeSpan.Zero),
                 });
 
                 using var content = new StringContent(bodyJson, Encoding.UTF8, "application/json");

@@ -46,15 +46,12 @@ namespace BC
             if (!string.IsNullOrEmpty(position))
                 url += " and position eq '{Position}'";
 
-            var uri = new Uri(url
+            return new Uri(url
                     .Replace("{TableId}", tableId.ToString())
                     .Replace("{CompanyId}", companyId.ToString())
                     .Replace("{PageSize}", pageSize.ToString())
                     .Replace("{Position}", Uri.EscapeDataString(position ?? ""))
-                    )
-                ;
-
-            return uri;
+                    );
         }
 
         /// <summary>
@@ -66,16 +63,13 @@ namespace BC
             if (!string.IsNullOrEmpty(position))
                 url += " and position eq '{Position}'";
 
-            var uri = new Uri(url
+            return new Uri(url
                     .Replace("{TableId}", tableId.ToString())
                     .Replace("{CompanyId}", companyId.ToString())
                     .Replace("{PageSize}", pageSize.ToString())
                     .Replace("{LookbackMinutes}", lookbackMinutes.ToString())
                     .Replace("{Position}", Uri.EscapeDataString(position ?? ""))
-                    )
-                ;
-
-            return uri;
+                    );
         }
 
         /// <summary>
@@ -83,13 +77,11 @@ namespace BC
         /// </summary>
         public Uri BuildDeltaSystemIdSinceQueryUrl(Uri uri, Guid companyId, int tableId, long sinceRowVersion)
         {
-            var q = (uri.ToString() + "&$filter = tableID eq {TableId} and companyId eq '{CompanyId}' and rowVersion eq {RowVersion} ")
+            return new Uri((uri.ToString() + "&$filter = tableID eq {TableId} and companyId eq '{CompanyId}' and rowVersion eq {RowVersion} ")
                     .Replace("{TableId}", tableId.ToString())
                     .Replace("{CompanyId}", companyId.ToString())
                     .Replace("{RowVersion}", sinceRowVersion.ToString())
-                    ;
-
-            return new Uri(q);
+                    );
         }
 
         /// <summary>
@@ -102,14 +94,12 @@ namespace BC
             if (!string.IsNullOrEmpty(dataStatus.LastPosition))
                 url += " and position eq '{Position}'";
 
-            var dataQueryUri = new Uri(url
+            return new Uri(url
                 .Replace("{TableId}", dataStatus.TableId.ToString())
                 .Replace("{PageSize}", dataStatus.PageSize.ToString())
                 .Replace("{CompanyId}", dataStatus.CompanyId.ToString())
                 .Replace("{Position}", Uri.EscapeDataString(dataStatus.LastPosition ?? ""))
                 );
-
-            return dataQueryUri;
         }
 
         public Uri GetStandardCompaniesUrl(Shared.Model.TenantSetup tenantSetup)

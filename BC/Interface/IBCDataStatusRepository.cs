@@ -25,9 +25,9 @@ namespace BC.Interface
         /// Updates the status
         /// </summary>
         /// <param name="tenantSetup"></param>
-        /// <param name="bCStatusUpdate"></param>
+        /// <param name="bcStatusUpdate"></param>
         /// <returns></returns>
-        Task<BCStatus> UpdateDataStatus(TenantSetup tenantSetup, BCStatusUpdate bCStatusUpdate);
+        Task<BCStatus> UpdateDataStatus(TenantSetup tenantSetup, BCStatusUpdate bcStatusUpdate);
 
     }
 }
