@@ -119,7 +119,7 @@ namespace MSSQL
         /// Returns an empty LogEntry, not null, when this environment has no error rows, so callers
         /// must check Id rather than null.
         /// </summary>
-        public async Task<LogEntry> GetLastestErrorLogEntry()
+        public async Task<LogEntry> GetLatestErrorLogEntry()
         {
             LogEntry logEntry = new LogEntry();
 

@@ -71,7 +71,7 @@ namespace PostgreSQL
         }
 
 
-        public async Task<LogEntry> GetLastestErrorLogEntry()
+        public async Task<LogEntry> GetLatestErrorLogEntry()
         {
             var logEntry = new LogEntry();
             await using var connection = new NpgsqlConnection(_connString);

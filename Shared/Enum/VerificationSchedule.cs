@@ -9,7 +9,6 @@ namespace Shared.Enum
     // (= 1 <= ScheduleOccurrence <= ScheduleDays, tenant local days) is today are fetched; other
     // fetch paths (Aux_BC2SQLDataTransfer.RetrieveTables AlwaysInFullReadTable, Change.cs
     // FlipTempTable, SchemaController changed-field rebuild) fetch all ChangeBasedTracking tables.
-    // See chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md (ScheduledVerifications).
     public enum VerificationSchedule
     {
         /// <summary>

@@ -7,10 +7,10 @@ namespace Shared.Helper
     public class OperationResult
     {
         public bool Success { get; set; }
-        public List<String> MessageList { get; set; }
+        public List<string> MessageList { get; set; }
         public OperationResult()
         {
-            this.MessageList = new List<String>();
+            this.MessageList = new List<string>();
             this.Success = true;
         }
         public void AddMessage(string message)

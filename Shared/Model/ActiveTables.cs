@@ -4,8 +4,8 @@
  */
 namespace Shared.Model
 {
-    // The ONLY tables BC2SQL actively fetches (timer job). See chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md
-    // (ActiveTables). Discovery/schema/status/cleanup ops remain config-driven; only the fetch jobs call IsActive.
+    // The ONLY tables BC2SQL actively fetches (timer job). Discovery/schema/status/cleanup ops
+    // remain config-driven; only the fetch jobs call IsActive.
     public static class ActiveTables
     {
         /// <summary>
@@ -15,7 +15,7 @@ namespace Shared.Model
         public static readonly IReadOnlySet<int> TableIds = new HashSet<int>(new [] { 36, 37, 7320, 7321 });
 
         // Hour (tenant local time) the nightly full-verify runs, before the Maintenance Setup job queues
-        // open at 03:00. See chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md (ActiveTables).
+        // open at 03:00.
         public const int NightlyVerifyHour = 2;
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace Shared.Model;
 // Base for every BC response model: the uniform BC error surface. Setting ErrorInBCResponse is
 // what makes Principal.LogResponse(bc_) log the raw BC detail; copying bc_ into the return model
 // is what propagates it to callers and — at the API boundary — to the on-prem
-// BC2SQL_Service_GetTableData, which throws from it. See chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md.
+// BC2SQL_Service_GetTableData, which throws from it.
 public class BCStatus
 {
     public bool ErrorInBCResponse { get; set; } // True when BC responded with an error (e.g. HTTP 400); detail is in ErrorMessageBC/ErrorDetailBC.

@@ -11,7 +11,7 @@ namespace Shared.Model
         public bool LastPage { get; set; }
         public Dictionary<Guid, long> RowVersions { get; set; } = new Dictionary<Guid, long>(); // SystemId → SystemRowVersion for stale detection in TableVerify.
         // Mirrors TableData.LastPosition: last SystemId seen on this page, used as the $filter
-        // cursor on the next verify page. See chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md (TableVerify).
+        // cursor on the next verify page.
         public string? LastPosition { get; set; } = "";
     }
 }

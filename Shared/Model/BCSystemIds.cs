@@ -19,7 +19,7 @@ namespace Shared.Model
         public List<Guid> SystemIds { get; set; } = new List<Guid>();
         public long SafeRowVersion { get; set; }
         public bool LastPage { get; set; }
-        // Last SystemId in next paging position, not sent to on-prem BC2SQL_Service. See chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md (TableVerify).
+        // Last SystemId in next paging position, not sent to on-prem BC2SQL_Service.
         public string LastPosition { get; set; } = "";
     }
 }

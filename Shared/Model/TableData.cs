@@ -18,6 +18,6 @@ public class TableData : BCStatus
     public int TotalRecords { get; set; }
     public bool LastPage { get; set; }
     // Mirrors BCSystemIds.LastPosition: last SystemId seen on this page, used as the $filter
-    // cursor on the next sync page. See chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md (TableSync).
+    // cursor on the next sync page.
     public string? LastPosition { get; set; } = "";
 }

@@ -10,7 +10,7 @@ namespace Shared.SQL.Interface;
 
 public interface ISQLDataRepository
 {
-    // StagingSchema alias mechanism, see chat/BC2SQL_PRODUCTION_READINESS_FINDINGS.md (TableReCreate)
+    // Schema of the staging copies that a recreate fills before FlipTempTable swaps them in
     string StagingSchema { get; }
     Task CreateTable(TableSchema table, string schemaName);
     Task DropTable(TableSchema table, string schemaName);

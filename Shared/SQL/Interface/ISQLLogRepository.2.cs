@@ -11,7 +11,7 @@ public interface ISQLLogRepository
    /// <summary>
    /// Returns the most recent error entry.
    /// </summary>
-   Task<LogEntry> GetLastestErrorLogEntry();
+   Task<LogEntry> GetLatestErrorLogEntry();
 
    /// <summary>
    /// Error entries newer than <paramref name="since"/> that are not excluded from

@@ -12,7 +12,7 @@ public interface ISQLLogRepository
     /// Takes four plain strings: a type, a message, an inner message and a stack trace.
     /// </summary>
     Task CreateLogEntry(string type, string message, string innerMessage, string stackTrace);
-    Task<LogEntry> GetLastestErrorLogEntry();
+    Task<LogEntry> GetLatestErrorLogEntry();
     // Error entries since the given local-time checkpoint, newest first, capped at maxRows; used by the
     // Heartbeat alert to aggregate a flood into one email with a per-signature digest.
     Task<List<LogEntry>> GetUnexcludedErrorLogEntriesSince(DateTime since, int maxRows);
