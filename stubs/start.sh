@@ -23,7 +23,7 @@ PGPASSWORD=postgres psql -q -v ON_ERROR_STOP=1 -h localhost -U postgres -d bc2sq
 mkdir -p "$run/outbox"
 [ -f "$run/bc-data.json" ] || cp stubs/BusinessCentral/bc-data.json "$run/bc-data.json"
 
-for project in stubs/BusinessCentral 004_WorkerService; do
+for project in stubs/BusinessCentral WorkerService; do
   dotnet build --nologo "$project" >"$run/build.log" 2>&1 || { cat "$run/build.log"; exit 1; }
 done
 dotnet run --no-build --project stubs/BusinessCentral -- --urls "$bc" --DataFile "$run/bc-data.json" >"$run/stand-in.log" 2>&1 &
@@ -34,7 +34,7 @@ for _ in $(seq 1 60); do
   sleep 1
 done
 
-POSTMARK_OUTBOX="$run/outbox" dotnet run --no-build --project 004_WorkerService -- \
+POSTMARK_OUTBOX="$run/outbox" dotnet run --no-build --project WorkerService -- \
   --ConnectionStrings:PostgreSql="$connection" \
   --BusinessCentral:LoginUrl="$bc/login/" \
   --BusinessCentral:ApiUrl="$bc/bc/v2.0/" \
