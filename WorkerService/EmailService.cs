@@ -35,7 +35,7 @@ namespace WorkerService
         private readonly ISQLConfigRepository _configRepository;
         private readonly string _environmentCode;
 
-        public EmailService(ISQLLogRepository logRepository, ISQLConfigRepository configRepository, Microsoft.Extensions.Configuration.IConfiguration configuration)
+        public EmailService(ISQLLogRepository logRepository, ISQLConfigRepository configRepository, IConfiguration configuration)
         {
             _postmarkClient = new PostmarkDotNet.PostmarkClient(PostmarkServerToken, "https://api.postmarkapp.com");
             _logRepository = logRepository;

@@ -373,10 +373,10 @@ namespace WorkerService
 
         public async Task<List<DataStatus>> GetSQLDataStatus()
         {
-            List<Company> bcCompanies = await _sqlConfigRepository.GetBC2SQLCompanies();
-            List<TableSchema> bcTables = await _sqlConfigRepository.GetBC2SQLTablesConvertedNames();
+            List<Company> sqlCompanies = await _sqlConfigRepository.GetBC2SQLCompanies();
+            List<TableSchema> sqlTables = await _sqlConfigRepository.GetBC2SQLTablesConvertedNames();
 
-            return await _sqlDataRepository.GetBC2SQLDataStatus(bcCompanies, bcTables);
+            return await _sqlDataRepository.GetBC2SQLDataStatus(sqlCompanies, sqlTables);
         }
 
         public async Task<bool> IsBC2SQLFieldChanged(TenantSetup tenantSetup)
@@ -429,10 +429,10 @@ namespace WorkerService
                 return false;
             }
 
-            List<Company> bcCompanies = await _sqlConfigRepository.GetBC2SQLCompanies();
-            List<TableSchema> bcTables = await _sqlConfigRepository.GetBC2SQLTablesConvertedNames();
+            List<Company> sqlCompanies = await _sqlConfigRepository.GetBC2SQLCompanies();
+            List<TableSchema> sqlTables = await _sqlConfigRepository.GetBC2SQLTablesConvertedNames();
 
-            List<DataStatus> sqlDataStatuses = await _sqlDataRepository.GetBC2SQLDataStatus(bcCompanies, bcTables);
+            List<DataStatus> sqlDataStatuses = await _sqlDataRepository.GetBC2SQLDataStatus(sqlCompanies, sqlTables);
 
             foreach (DataStatus bcDataStatus in bcDataStatusesResult.StatusList)
             {

@@ -12,7 +12,7 @@ namespace WorkerService
         private readonly HttpClient _httpClient;
         private readonly string _remoteLogUrl;
 
-        public RemoteLogService(HttpClient httpClient, Microsoft.Extensions.Configuration.IConfiguration configuration)
+        public RemoteLogService(HttpClient httpClient, IConfiguration configuration)
         {
             _httpClient = httpClient;
             _remoteLogUrl = configuration["RemoteLogUrl"] ?? "";

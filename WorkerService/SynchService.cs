@@ -101,16 +101,16 @@ namespace WorkerService
             return syncResult;
         }
 
-        public async Task<SyncResult> SynchronizeCompany(List<Shared.Model.Company> bcCompanies, List<Shared.Model.Company> sqlCompanies)
+        public async Task<SyncResult> SynchronizeCompany(List<Company> bcCompanies, List<Company> sqlCompanies)
         {
             SyncResult syncResult = new SyncResult();
 
             try
             {
                 // BC-companies which are not in SQL: insert company or update company
-                foreach (Shared.Model.Company bcCompany in bcCompanies)
+                foreach (Company bcCompany in bcCompanies)
                 {
-                    Shared.Model.Company sqlCompany = sqlCompanies.Where(x => x.CompanyId == bcCompany.CompanyId).FirstOrDefault();
+                    Company sqlCompany = sqlCompanies.Where(x => x.CompanyId == bcCompany.CompanyId).FirstOrDefault();
                     if ( sqlCompany == null)
                     {
                         await _sqlConfigRepository.InsertBC2SQLCompany(bcCompany);
@@ -166,9 +166,9 @@ namespace WorkerService
                 }
 
                 // SQL-companies which are not in BC
-                foreach (Shared.Model.Company sqlCompany in sqlCompanies)
+                foreach (Company sqlCompany in sqlCompanies)
                 {
-                    Shared.Model.Company company = bcCompanies.Where(x => x.CompanyId == sqlCompany.CompanyId).FirstOrDefault();
+                    Company company = bcCompanies.Where(x => x.CompanyId == sqlCompany.CompanyId).FirstOrDefault();
 
                     // A company that is no longer in BC has its rows deleted from every table
                     // before its config row is removed, because the delete needs the old
@@ -377,7 +377,7 @@ namespace WorkerService
 
         /// <summary>
         /// Enriches a [SyncRowVersion] FieldData with the schema BigInteger so it is never downgraded
-        /// by the table schema, which is built the same way and has no FieldID 0. (bug 3.3046980803)
+        /// by the table schema, which is built the same way and has no FieldID 0.
         /// </summary>
         private static bool EnrichSyncRowVersionField(FieldData field)
         {
@@ -398,7 +398,6 @@ namespace WorkerService
         /// Fingerprint of the field metadata used when building a table in staging (field id, name,
         /// field type, length, primary key). If it changes mid replicate, e.g. a field is changed or
         /// removed by another runner's sync, the staged data was built with a different data type.
-        /// (bug 3.3046980803)
         /// </summary>
         private static string ComputeFieldFingerprint(List<FieldSchema> fields)
         {
@@ -424,13 +423,13 @@ namespace WorkerService
         /// Finalizes a table whose staging has finished a full replicate: deletes staged rows of companies
         /// that stopped being included while staging, then flips the staging table into production atomically.
         /// Only on a fully successful flip does the done table get removed from TableReCreate, otherwise
-        /// it stays, so the case is handled next run. (bugs 3.2971303246 and 3.3046980803)<br/>
+        /// it stays, so the case is handled next run.
         /// </summary>
-        private async Task FinalizeReCreatedTable(TableSchema tableToReCreate, string orginalTableName, List<Company> bc2sqlCompanies, string fieldFingerprint, SyncResult syncResult)
+        private async Task FinalizeReCreatedTable(TableSchema tableToReCreate, string originalTableName, List<Company> bc2sqlCompanies, string fieldFingerprint, SyncResult syncResult)
         {
             // The field metadata can change during a long replicate (another runner's Config sync), staging
             // was then built with a different data type. Flipping it would crash on type-mismatched rows,
-            // discard it instead. (bug 3.3046980803)
+            // discard it instead.
             string currentFingerprint = ComputeFieldFingerprint((await _sqlConfigRepository.GetBC2SQLFields()).Where(x => x.TableID == tableToReCreate.TableId).ToList());
             // The fingerprint taken when the fetch started is compared with the current field
             // config. Any difference means the staged columns no longer match. The staging table
@@ -446,7 +445,7 @@ namespace WorkerService
             }
 
             // Delete staged rows for companies that was removed (or stopped being included) while staging.
-            // Covers both a BC company and an SQL only company-row. (bug 3.2971303246)
+            // Covers both a BC company and an SQL only company-row.
             List<TableReCreateProgress> progressRows = await _sqlConfigRepository.GetTableReCreateProgress(tableToReCreate.TableId);
             List<Company> currentCompanies = await _sqlConfigRepository.GetBC2SQLCompanies();
             foreach (TableReCreateProgress progress in progressRows)
@@ -468,7 +467,7 @@ namespace WorkerService
             }
 
             // Rows updated by Data Delta while staging is older, clamp them up to the fetch's safe row version
-            // so not even the next delta refetches them. (bug 3.2971303167)
+            // so not even the next delta refetches them.
             foreach (TableReCreateProgress progress in progressRows)
             {
                 var company = bc2sqlCompanies.FirstOrDefault(x => x.CompanyId == progress.CompanyId);
@@ -482,7 +481,7 @@ namespace WorkerService
             }
 
             // Alter original table and move temp data from "Staging"- to original schema
-            Shared.Helper.OperationResult flipTempTableResult = await _sqlDataRepository.FlipTempTable(orginalTableName);
+            Shared.Helper.OperationResult flipTempTableResult = await _sqlDataRepository.FlipTempTable(originalTableName);
 
             // if error add error message to syncResult
             if (!flipTempTableResult.Success)
@@ -507,7 +506,7 @@ namespace WorkerService
             SyncResult syncResult = new SyncResult();
             try
             {
-                string orginalTableName = _sqlUtilities.HandleInvalidCharIdentifiers(tableToReCreate.TableName);
+                string originalTableName = _sqlUtilities.HandleInvalidCharIdentifiers(tableToReCreate.TableName);
                 string fieldFingerprint = ComputeFieldFingerprint(tableToReCreate.Fields);
 
                 // Drop the staging table and create it again,
@@ -659,7 +658,7 @@ namespace WorkerService
                 }
 
                 // Finalize the staged table, delete stale data and flip it into production
-                await FinalizeReCreatedTable(tableToReCreate, orginalTableName, bc2sqlCompanies, fieldFingerprint, syncResult);
+                await FinalizeReCreatedTable(tableToReCreate, originalTableName, bc2sqlCompanies, fieldFingerprint, syncResult);
             }
             catch (Exception e)
             {
@@ -684,7 +683,7 @@ namespace WorkerService
                 List<TableSchema> tables = await _sqlConfigRepository.GetBC2SQLTablesConvertedNames();
 
                 // Tables with an active recreate never composed their data this run,
-                // they are handled by ReCreateTables once the recreate is complete. (bug 3.2971303028)
+                // they are handled by ReCreateTables once the recreate is complete.
                 HashSet<int> pendingReCreateIds = (await _sqlConfigRepository.TablesToReCreate()).Select(x => x.TableId).ToHashSet();
 
                 foreach (DataStatus bcDataStatus in bcDataStatuses.StatusList)
@@ -707,7 +706,7 @@ namespace WorkerService
                         // Replicated table have more records than BC, some records are removed in BC
                         // Fetch all systemId from BC and compare with SQL, when Lost records are found delete them in SQL
                         BCSystemIds bcSystemIds = await _bcDataDeltaRepository.GetSystemIdsChangedSince(tenantSetup, bcDataStatus.CompanyId, bcDataStatus.TableId, 0);
-                        // Don't let a failed or empty scan (empty SystemIds with no error wrap-around, empty BC table response) delete everything in SQL. (bug 3.2971303051)
+                        // Don't let a failed or empty scan (empty SystemIds with no error wrap-around, empty BC table response) delete everything in SQL.
                         if (bcSystemIds.ErrorInBCResponse)
                         {
                             syncResult.Success = false;
@@ -779,7 +778,7 @@ namespace WorkerService
             {
                 // Tables being (re)created or with Active staging data are never pushed while staging, deltas then are
                 // not committed and the watermark stays, the staged and changed rows are picked up by the catch up deltas
-                // after the company's rows are activated. (bug 3.2971303104)
+                // after the company's rows are activated.
                 HashSet<int> pendingReCreateIds = (await _sqlConfigRepository.TablesToReCreate()).Select(x => x.TableId).ToHashSet();
 
                 // Lazy, only fetched when a table has no rows in SQL while BC might have records,
@@ -870,7 +869,7 @@ namespace WorkerService
                                     return syncResult;
                                 }
 
-                                // Set Data Type by SQL-schema for fields, [SyncRowVersion] keeps its BigInteger type. (bug 3.3046980803)
+                                // Set Data Type by SQL-schema for fields, [SyncRowVersion] keeps its BigInteger type.
                                 foreach (Record record in bcData.Records)
                                 {
                                     foreach (FieldData field in record.Fields)
@@ -922,7 +921,7 @@ namespace WorkerService
         /// <summary>
         /// Missing-record check: for each replicated table the BC record count and SQL record count are
         /// compared, when BC have records SQL don't have, the missing SystemIds are listed from BC and the
-        /// missing records are fetched by systemId and upserted into SQL. (bug 3.2971302788)
+        /// missing records are fetched by systemId and upserted into SQL.
         /// </summary>
         public async Task<SyncResult> VerifyRecordsInSQL(TenantSetup tenantSetup)
         {
@@ -944,7 +943,7 @@ namespace WorkerService
                 List<DataStatus> sqlDataStatuses = await _sqlDataRepository.GetBC2SQLDataStatus(companies, tables);
 
                 // Tables with an active recreate never compose their data, they are handled
-                // by ReCreateTables once the recreate is complete. (bug 3.2971303028)
+                // by ReCreateTables once the recreate is complete.
                 HashSet<int> pendingReCreateIds = (await _sqlConfigRepository.TablesToReCreate()).Select(x => x.TableId).ToHashSet();
 
                 foreach (DataStatus bcDataStatus in bcDataStatuses.StatusList)
@@ -980,7 +979,7 @@ namespace WorkerService
                         // example, 25000 records give ceil(2.5) + 1 = 4 pages.
                         int maxPages = (int)Math.Ceiling(bcDataStatus.TotalRecords / 10000d) + 1;
                         // Watermark for the catch-up after a pass. Read off the first page (before any upsert) and pinned for the whole
-                        // pass, so rows changed during the pass are still caught next run. (bugs 3.2927217625, 3.2971385864)
+                        // pass, so rows changed during the pass are still caught next run.
                         long safeRowVersion = 0;
                         bool verifyFailed = false;
                         List<Guid> addedIds = new List<Guid>();
@@ -990,7 +989,7 @@ namespace WorkerService
                             // Get systemId from BC and compare with records in SQL
                             BCSystemIds bcSystemIds = await _bcDataDeltaRepository.GetSystemIds(tenantSetup, bcDataStatus.CompanyId, bcDataStatus.TableId, position, 10000);
 
-                            // Don't let a failed page (empty SystemIds on error, incomplete page after a wrap-around) drive the upsert below. (bug 3.3046980162)
+                            // Don't let a failed page (empty SystemIds on error, incomplete page after a wrap-around) drive the upsert below.
                             if (bcSystemIds.ErrorInBCResponse)
                             {
                                 syncResult.Success = false;
@@ -1049,9 +1048,9 @@ namespace WorkerService
         }
 
         /// <summary>
-        /// Veryfy Recent Changes: catches records whose systemId is missing or have a stale sync row version
+        /// Verify Recent Changes: catches records whose systemId is missing or have a stale sync row version
         /// in SQL, the deletion, re-composition and wrong-SyncRowVersion cases that the incremental delta
-        /// can't see because they don't create a new or changed record. (bug 3.3004171689)
+        /// can't see because they don't create a new or changed record.
         /// </summary>
         public async Task<SyncResult> VerifyRecentChanges(TenantSetup tenantSetup, bool activeTables)
         {
@@ -1063,7 +1062,7 @@ namespace WorkerService
                 List<TableSchema> tables = await _sqlConfigRepository.GetBC2SQLTables();
                 List<FieldSchema> fields = await _sqlConfigRepository.GetBC2SQLFields();
 
-                // Tables with an active recreate never compose their data, they are handled by ReCreateTables. (bug 3.2971303028)
+                // Tables with an active recreate never compose their data, they are handled by ReCreateTables.
                 HashSet<int> pendingReCreateIds = (await _sqlConfigRepository.TablesToReCreate()).Select(x => x.TableId).ToHashSet();
 
                 // The lookback in whole minutes decides how far back BC lists row versions. Active
@@ -1082,7 +1081,7 @@ namespace WorkerService
                         }
                         string tableName = _sqlUtilities.HandleInvalidCharIdentifiers(table.TableName);
 
-                        // Tables with no rows in SQL are not verified, SynchDataDelta handles them by a Replicate. (bug 3.2971302788)
+                        // Tables with no rows in SQL are not verified, SynchronizeDataDelta handles them by a Replicate.
                         long? maxVersion = await _sqlDataRepository.GetMaxSyncRowVersion(company.CompanyCode, tableName);
                         // Tables whose watermark is null or 0 are left to Data Delta's Replicate
                         // path, not checked here.
@@ -1091,7 +1090,7 @@ namespace WorkerService
                             continue;
                         }
 
-                        // Data type and name is set based on the SQL type (Config), same as in SynchronizeDataDelta and VerifyRecordsInSQL. (bug 3.3027109435)
+                        // Data type and name is set based on the SQL type (Config), same as in SynchronizeDataDelta and VerifyRecordsInSQL.
                         Dictionary<int, FieldSchema> fieldLookup = fields.Where(x => x.TableID == table.TableId).ToDictionary(x => x.FieldID);
 
                         string position = "";
@@ -1102,10 +1101,10 @@ namespace WorkerService
                         bool hasMorePages;
                         do
                         {
-                            // Page by page, a full table is too much data. (bugs 3.3026944365, 3.3026944838)
+                            // Page by page, a full table is too much data.
                             BCSystemIdRowVersions bcIds = await _bcDataDeltaRepository.GetSystemIdRowVersions(tenantSetup, company.CompanyId, table.TableId, position, 10000, lookbackMinutes);
 
-                            // Don't let a failed scan drive the stale-record upsert below. (bug 3.3046980162)
+                            // Don't let a failed scan drive the stale-record upsert below.
                             if (bcIds.ErrorInBCResponse)
                             {
                                 syncResult.Success = false;
@@ -1121,7 +1120,7 @@ namespace WorkerService
                                 safeRowVersion = bcIds.SafeRowVersion;
                             }
 
-                            // Rows changed after the scan, the upsert filter excludes them, keep them out of the correction list as well. (bug 3.3027109432)
+                            // Rows changed after the scan, the upsert filter excludes them, keep them out of the correction list as well.
                             foreach (Guid staleId in bcIds.RowVersions.Where(x => x.Value > safeRowVersion).Select(x => x.Key).ToList())
                             {
                                 bcIds.RowVersions.Remove(staleId);
@@ -1206,7 +1205,7 @@ namespace WorkerService
         /// by 500 per request. The max row version filter keeps records updated after the scan out of the fetch.
         /// The watermark must be pinned at the safe row version captured before the systemId scan, a later
         /// version makes UpsertData skip the page whose [SystemRowVersion] is the safe row version, leaving
-        /// a missing record for the whole lookback. (bugs 3.3004171689, 3.3046980803)
+        /// a missing record for the whole lookback.
         /// </summary>
         private async Task<SyncResult> UpsertSystemIds(TenantSetup tenantSetup, Company company, int tableId, string tableName,
             Dictionary<int, FieldSchema> fieldLookup, BCSystemIds missingSystemIds, long maxRowVersion)
@@ -1228,7 +1227,7 @@ namespace WorkerService
                         return syncResult;
                     }
 
-                    // [SyncRowVersion] keeps its BigInteger type, other fields get the SQL-schema data type. (bug 3.3046980803)
+                    // [SyncRowVersion] keeps its BigInteger type, other fields get the SQL-schema data type.
                     foreach (Record record in bcData.Records)
                     {
                         foreach (FieldData field in record.Fields)
@@ -1270,7 +1269,7 @@ namespace WorkerService
                 List<TableSchema> tables = await _sqlConfigRepository.GetBC2SQLTables();
                 BCStatusUpdates bcDataStatusesInput = await _bcDataStatusRepository.GetDataStatusesInput(tenantSetup);
 
-                // Tables with an active recreate are skipped, their partial counts must not be uploaded, the next run after the flip handles them. (bug 3.2971303104)
+                // Tables with an active recreate are skipped, their partial counts must not be uploaded, the next run after the flip handles them.
                 HashSet<int> pendingReCreateIds = (await _sqlConfigRepository.TablesToReCreate()).Select(x => x.TableId).ToHashSet();
 
                 // Only update if data have changed
@@ -1300,7 +1299,7 @@ namespace WorkerService
                         else
                         {
                             // BC is a strict LastModified compare. cross-client writes round-trip slightly outside on UTC,
-                            // so without this every running client re-pushes the same LastModified forever. (bug 3.2971437488)
+                            // so without this every running client re-pushes the same LastModified forever.
                             noOfRecords = sqlDataStatus.TotalRecords;
                             lastModified = sqlDataStatus.LastModified;
                             // Dates at or below the SQL minimum datetime are sent as

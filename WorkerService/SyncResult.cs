@@ -24,7 +24,7 @@ public class SyncResult
   public bool Success { get; set; }
 
   /// <summary>  
-  /// Gets or sets the list of messages generated during the operation. Is used mainly for displaying erros caught in output  
+  /// Gets or sets the list of messages generated during the operation. Is used mainly for displaying errors caught in output  
   /// </summary>  
   public List<SyncMessage> MessageList { get; set; }
 
