@@ -14,7 +14,7 @@ connection="Host=localhost;Port=5432;Database=bc2sql;Username=postgres;Password=
 
 bash stubs/postgres.sh bc2sql
 # The setup row carries the credentials of the shipped stand-in data (clientId, clientSecret).
-PGPASSWORD=postgres psql -q -v ON_ERROR_STOP=1 -h localhost -U postgres -d bc2sql -f 005_PostgreSQL/setup.sql
+PGPASSWORD=postgres psql -q -v ON_ERROR_STOP=1 -h localhost -U postgres -d bc2sql -f PostgreSQL/setup.sql
 PGPASSWORD=postgres psql -q -v ON_ERROR_STOP=1 -h localhost -U postgres -d bc2sql -c "
   INSERT INTO bc2sql.tenant_setup (environment_code, client_id, client_secret, environment_name, aad_tenant_id)
   VALUES ('demo', 'bc2sql-demo-client', 'demo-secret', 'Production', 'demo-tenant')

@@ -1,5 +1,5 @@
 -- Setup table of the PostgreSQL warehouse (the installer's job; EnsureBC2SQLTables creates the rest).
--- Run once against the warehouse database:   psql -d bc2sql -f 005_PostgreSQL/setup.sql
+-- Run once against the warehouse database:   psql -d bc2sql -f PostgreSQL/setup.sql
 -- then add one row per environment; environment_code is the setting "EnvironmentCode" in lower case:
 --   insert into bc2sql.tenant_setup (environment_code, client_id, client_secret, environment_name, aad_tenant_id)
 --   values ('demo', '<client id>', '<client secret>', '<BC environment name>', '<Entra tenant id>');
