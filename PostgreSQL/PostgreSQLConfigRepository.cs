@@ -454,9 +454,9 @@ $$;
                     Email = reader.GetString(reader.GetOrdinal("email")),
                     NotifyInterval = reader.GetInt32(reader.GetOrdinal("notify_interval")),
                     LastCheck = reader.IsDBNull(reader.GetOrdinal("last_check"))
-                        ? null : (System.DateTime?)reader.GetDateTime(reader.GetOrdinal("last_check")),
+                        ? null : reader.GetDateTime(reader.GetOrdinal("last_check")),
                     LastDigest = reader.IsDBNull(reader.GetOrdinal("last_digest"))
-                        ? null : (System.DateTime?)reader.GetDateTime(reader.GetOrdinal("last_digest"))
+                        ? null : reader.GetDateTime(reader.GetOrdinal("last_digest"))
                 });
             }
 
@@ -825,9 +825,9 @@ $$;
             AddEnv(cmd);
 
             cmd.Parameters.Add("@table_id", NpgsqlDbType.Integer).Value = tableId;
-            cmd.Parameters.Add("@table_name_to_drop", NpgsqlDbType.Text).Value = (object)tableNameToDrop;
+            cmd.Parameters.Add("@table_name_to_drop", NpgsqlDbType.Text).Value = tableNameToDrop;
             cmd.Parameters.Add("@requested", NpgsqlDbType.TimestampTz).Value = System.DateTime.UtcNow;
-            cmd.Parameters.Add("@reason", NpgsqlDbType.Text).Value = (object)reason;
+            cmd.Parameters.Add("@reason", NpgsqlDbType.Text).Value = reason;
 
             var rows = await cmd.ExecuteNonQueryAsync();
             if (rows == 0) throw new System.Exception("No records were inserted");
@@ -846,10 +846,10 @@ $$;
             AddEnv(cmd);
 
             cmd.Parameters.Add("@table_id", NpgsqlDbType.Integer).Value = tableId;
-            cmd.Parameters.Add("@table_name_to_drop", NpgsqlDbType.Text).Value = (object)tableNameToDrop;
+            cmd.Parameters.Add("@table_name_to_drop", NpgsqlDbType.Text).Value = tableNameToDrop;
             cmd.Parameters.Add("@requested", NpgsqlDbType.TimestampTz).Value = System.DateTime.UtcNow;
-            cmd.Parameters.Add("@reason", NpgsqlDbType.Text).Value = (object)reason;
-            cmd.Parameters.Add("@company_id", NpgsqlDbType.Uuid).Value = (object)companyId;
+            cmd.Parameters.Add("@reason", NpgsqlDbType.Text).Value = reason;
+            cmd.Parameters.Add("@company_id", NpgsqlDbType.Uuid).Value = companyId;
 
             var rows = await cmd.ExecuteNonQueryAsync();
             if (rows == 0) throw new System.Exception("No records were inserted");
@@ -1084,8 +1084,8 @@ $$;
 
             cmd.Parameters.Add("@table_id", NpgsqlDbType.Integer).Value = bcField.TableID;
             cmd.Parameters.Add("@field_id", NpgsqlDbType.Integer).Value = bcField.FieldID;
-            cmd.Parameters.Add("@field_name", NpgsqlDbType.Text).Value = (object)bcField.FieldName;
-            cmd.Parameters.Add("@field_type", NpgsqlDbType.Text).Value = (object)bcField.FieldType;
+            cmd.Parameters.Add("@field_name", NpgsqlDbType.Text).Value = bcField.FieldName;
+            cmd.Parameters.Add("@field_type", NpgsqlDbType.Text).Value = bcField.FieldType;
             cmd.Parameters.Add("@primary_key", NpgsqlDbType.Boolean).Value = bcField.PrimaryKey;
             cmd.Parameters.Add("@system_id", NpgsqlDbType.Boolean).Value = bcField.SystemId;
             cmd.Parameters.Add("@field_length", NpgsqlDbType.Integer).Value = bcField.FieldLength;

@@ -22,8 +22,7 @@ namespace PostgreSQL
         {
             // Convert a DateTime to an Int64 that contains the number
             // of milliseconds since 1-Jan-1970.
-            var dt = new DateTimeOffset(lastModified);
-            return dt.ToUnixTimeMilliseconds();
+            return new DateTimeOffset(lastModified).ToUnixTimeMilliseconds();
         }
 
         public string HandleInvalidCharIdentifiers(string objectName)

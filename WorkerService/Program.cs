@@ -37,7 +37,7 @@ namespace WorkerService
                     services.AddSingleton<ISQLUtilities>(sp => sp.GetRequiredService<PostgreSQLUtilities>());
                     services.AddScoped<ISQLConfigRepository, PostgreSQLConfigRepository>();
                     services.AddScoped<ISQLDataRepository, PostgreSQLDataRepository>();
-                    services.AddScoped<ISQLLogRepository, PostGreSQLLogRepository>();
+                    services.AddScoped<ISQLLogRepository, PostgreSQLLogRepository>();
                     break;
                 case "MSSQL":
                     services.AddSingleton<MSSQLUtilities>();

@@ -6,14 +6,14 @@ using Shared.SQL.Interface;
 
 namespace PostgreSQL
 {
-    public class PostGreSQLLogRepository : ISQLLogRepository
+    public class PostgreSQLLogRepository : ISQLLogRepository
     {
         private readonly IConfiguration _configuration;
         private readonly string _connString;
         private readonly string _environmentCode;
         public const int MaxStackTraceLength = 32000;
 
-        public PostGreSQLLogRepository(IConfiguration configuration)
+        public PostgreSQLLogRepository(IConfiguration configuration)
         {
             _configuration = configuration;
             _connString = _configuration.GetConnectionString("PostgreSql") ?? throw new InvalidOperationException("Connection string 'PostgreSql' not found.");

@@ -92,7 +92,7 @@ namespace PostgreSQL
             where table_type = 'BASE TABLE'
             and table_schema = @schema";
             await using var cmd = new NpgsqlCommand(query, connection);
-            cmd.Parameters.Add("@schema", NpgsqlTypes.NpgsqlDbType.Text).Value = schemaName.ToLowerInvariant();
+            cmd.Parameters.Add("@schema", NpgsqlDbType.Text).Value = schemaName.ToLowerInvariant();
             await using var reader = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
             while (await reader.ReadAsync())
             {
@@ -204,8 +204,7 @@ namespace PostgreSQL
             string fieldType = field.FieldType.ToLowerInvariant();
             if (fieldType is "text" or "code" or "enum" or "dateformula" or "tablefilter")
             {
-                int length = field.FieldLength;
-                return length.ToString();
+                return field.FieldLength.ToString();
             }
             if (fieldType is "blob")
             {
@@ -221,8 +220,7 @@ namespace PostgreSQL
             }
             else
             {
-                int length = field.FieldLength;
-                return length.ToString();
+                return field.FieldLength.ToString();
             }
         }
 
@@ -340,8 +338,8 @@ namespace PostgreSQL
             await using var cmd = new NpgsqlCommand(query, connection);
             // Column lookup always uses the active schema, so DropColumn only sees and changes
             // active tables, never staging ones.
-            cmd.Parameters.Add("@schema", NpgsqlTypes.NpgsqlDbType.Text).Value = _dataSchema;
-            cmd.Parameters.Add("@table", NpgsqlTypes.NpgsqlDbType.Text).Value = tableName;
+            cmd.Parameters.Add("@schema", NpgsqlDbType.Text).Value = _dataSchema;
+            cmd.Parameters.Add("@table", NpgsqlDbType.Text).Value = tableName;
             await using var reader = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
 
             while (await reader.ReadAsync())
@@ -415,7 +413,7 @@ namespace PostgreSQL
                 $"FROM {_dataSchema}.{pgTableName} WHERE companycode = @companycode";
 
             await using var command = new NpgsqlCommand(query, connection) { CommandTimeout = DataStatusCommandTimeoutSeconds };
-            command.Parameters.Add("@companycode", NpgsqlTypes.NpgsqlDbType.Text).Value = companyCode;
+            command.Parameters.Add("@companycode", NpgsqlDbType.Text).Value = companyCode;
 
             await using var reader = await command.ExecuteReaderAsync();
             if (!await reader.ReadAsync())
@@ -629,7 +627,7 @@ namespace PostgreSQL
             {
                 await writer.StartRowAsync();
 
-                // Loop NOT including last column (compnaycode)
+                // Loop NOT including last column (companycode)
                 for (int i = 0; i < columnMeta.Count -1; i++)
                 {
                     var meta = columnMeta[i];
@@ -758,8 +756,7 @@ namespace PostgreSQL
 
         private async Task<bool> TableIsEmpty(NpgsqlConnection connection, string tableName)
         {
-            var tableIsEmptyCommand = BuildTableIsEmptyCommand(_sqlUtilities.HandleInvalidCharIdentifiers(tableName).ToLowerInvariant());
-            await using var cmd = tableIsEmptyCommand;
+            await using var cmd = BuildTableIsEmptyCommand(_sqlUtilities.HandleInvalidCharIdentifiers(tableName).ToLowerInvariant());
             cmd.Connection = connection;
             var result = await cmd.ExecuteScalarAsync();
             // ExecuteScalar always gets one row from EXISTS, so the cast does not see null. A
@@ -917,8 +914,7 @@ namespace PostgreSQL
                 await using var reader = await cmd.ExecuteReaderAsync();
                 while (await reader.ReadAsync())
                 {
-                    var val = reader.GetGuid(0);
-                    missingSystemIds.SystemIds.Add(val);
+                    missingSystemIds.SystemIds.Add(reader.GetGuid(0));
                 }
             }
 
